@@ -1,12 +1,19 @@
 using System;
 using System.Collections.Generic;
+using AgentLibrary.ApplicationData;
+using AgentLibrary.utils;
+using Newtonsoft.Json.Linq;
 using PmpSdk;
 using PmpSdk.Enumerators;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AgentTests
 {
     /// <summary>
-    /// Plays the server's administrator against the stand-in (stubs/server.py) through PmpSdk.
+    /// Plays the server's administrator against the stand-in (stubs/server.py) through PmpSdk,
+    /// and registers agents the way the installer does.
     /// </summary>
     static class Stub
     {
@@ -23,6 +30,23 @@ namespace AgentTests
             string key = "key-" + Guid.NewGuid().ToString("N");
             Call("/stub/installkeys", HttpRequestMethod.Post, new Dictionary<string, string> { { "INSTALLKEY", key } });
             return key;
+        }
+
+        public static JToken State => Call("/stub/state", HttpRequestMethod.Get).details;
+
+        /// <summary>Registers a new agent and stores its AUTHTOKEN and AGENTID where the agent reads them.</summary>
+        public static JObject RegisterAgent()
+        {
+            AgentDetails.ServerName = "localhost";
+            AgentDetails.ServerPort = Port.ToString();
+            string key = NewInstallKey();
+            JObject policy = (JObject)ServerUtilsWithJSONResponse.GetPolicy(key, "/api/agent/policy").details;
+            AgentDetails.UsageType = "DEVICE";
+            var details = (JObject)Call("/api/agent/device", HttpRequestMethod.Post, new Dictionary<string, string>
+                { { "INSTALLKEY", key }, { "HOSTNAME", Guid.NewGuid().ToString("N") }, { "POLICY", policy.ToString() } }).details;
+            RegistryUtils.updateValueInRegistry("AUTHTOKEN", (string)details["AUTHTOKEN"]);
+            RegistryUtils.updateValueInRegistry("AGENTID", (string)details["AGENTID"]);
+            return details;
         }
     }
 }

@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AgentLibrary;
+using AgentLibrary.ApplicationData;
+using AgentLibrary.utils;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using PmpSdk.Enumerators;
+using Xunit;
+
+namespace AgentTests
+{
+    public class PipeAndElevationTests
+    {
+        /// <summary>The elevator's request over ClientPipe, read the way MainWindow.ApproveButton_Click reads it.</summary>
+        static JObject AskForAccount()
+        {
+            string body = new JObject { { "applicationName", "/tmp/setup.exe" }, { "reason", "patching" }, { "exeName", "setup.exe" }, { "hashValue", "ab" }, { "loggedinuser", "alice" } }.ToString();
+            return JObject.Parse(new ClientPipe().RequestAsync("/sspe-configuration", body, 10000).Result);
+        }
+
+        [Fact]
+        public void RunningServiceAnswersThePipeWithTheServersAccountOrItsRefusal()
+        {
+            Stub.RegisterAgent();
+            Stub.Call("/stub/sspe-account", HttpRequestMethod.Post, new Dictionary<string, string> { { "ACCOUNTNAME", "admin1" }, { "PASSWORD", "Pw-1!" }, { "DOMAINNAME", "EXAMPLE" } });
+            JObject answer = null, refused = null;
+            ServiceTests.RunService("Going to start the Fetch Job.", () =>
+            {
+                answer = AskForAccount();
+                RegistryUtils.updateValueInRegistry("AUTHTOKEN", "revoked");
+                refused = AskForAccount();
+            });
+            Assert.True((bool)answer["status"]);
+            JObject details = (JObject)answer["data"]["details"];
+            Assert.Equal("admin1", (string)details["ACCOUNTNAME"]);
+            Assert.Equal("Pw-1!", (string)details["PASSWORD"]);
+            Assert.Equal("EXAMPLE", (string)details["DOMAINNAME"]);
+            Assert.True((bool)details["IS_SUCCESS"]);
+            Assert.Equal("patching", (string)Stub.State["sspe_requests"].Last()["reason"]);
+
+            Assert.False((bool)refused["status"]);
+            Assert.Equal("Invalid authtoken or agent.", (string)refused["message"]);
+            Assert.Null(refused["data"]);
+        }
+
+        [Fact]
+        public void TicketRequestIsFetchedAndAttemptedByTheService()
+        {
+            Stub.RegisterAgent();
+            AgentDetails.ElevateGroups = new[] { "Administrators" };
+            string user = ElevateTrayUtil.getCurrentUser();
+            string ticket = "T-" + Guid.NewGuid().ToString("N");
+            Stub.Call("/stub/tickets", HttpRequestMethod.Post, new Dictionary<string, string> { { "TICKETID", ticket }, { "DURATION", "30" } });
+            Assert.Equal(-1, ElevateTrayUtil.ElevationStatus(user));
+
+            Assert.Equal("true", ElevateTrayUtil.ElevateUserJob(ticket));
+            ElevateTrayUtil.DoElevateAndDelegateJobs();
+
+            JToken elevation = Stub.State["elevations"].Single(e => (string)e["TICKETID"] == ticket);
+            Assert.Equal(user, (string)elevation["USERNAME"]);
+            Assert.True((bool)elevation["DELIVERED"]);
+            // Adding the user to a local group needs Windows, so no expiry is recorded here.
+            Assert.Equal(-1, ElevateTrayUtil.ElevationStatus(user));
+        }
+
+        [Fact]
+        public void RefusedTicketGivesTheTextTheTrayShows()
+        {
+            Stub.RegisterAgent();
+            Assert.Equal("Invalid ticket ID no-such-ticket.", ElevateTrayUtil.ElevateUserJob("no-such-ticket"));
+        }
+
+        [Fact]
+        public void RecordedElevationIsReportedUntilItExpiresAndThenRemoved()
+        {
+            Stub.RegisterAgent();
+            long expiry = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60000;
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegMgmtConstants.ELEVATIONS_REGISTRY_PATH))
+            {
+                key.SetValue("carol", expiry.ToString());
+                key.SetValue("dave", (expiry - 120000).ToString());
+            }
+            Assert.Equal(expiry, ElevateTrayUtil.ElevationStatus("carol"));
+            Assert.Equal(-1, ElevateTrayUtil.ElevationStatus("dave"));
+
+            ElevateTrayUtil.DoElevateAndDelegateJobs();
+
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegMgmtConstants.ELEVATIONS_REGISTRY_PATH))
+            {
+                Assert.Null(key.GetValue("dave"));
+                Assert.NotNull(key.GetValue("carol"));
+            }
+        }
+    }
+}
