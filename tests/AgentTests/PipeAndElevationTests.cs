@@ -66,6 +66,17 @@ namespace AgentTests
         }
 
         [Fact]
+        public void ServerConnectionTestFollowsTheConfiguredPort()
+        {
+            AgentDetails.ServerName = "localhost";
+            AgentDetails.ServerPort = Stub.Port.ToString();
+            Assert.True(ServerUtilsWithJSONResponse.TestServerConnection());
+            AgentDetails.ServerPort = "1";
+            Assert.False(ServerUtilsWithJSONResponse.TestServerConnection());
+            AgentDetails.ServerPort = Stub.Port.ToString();
+        }
+
+        [Fact]
         public void RefusedTicketGivesTheTextTheTrayShows()
         {
             Stub.RegisterAgent();
