@@ -23,15 +23,20 @@ namespace AgentTests
         /// <summary>
         /// Runs the built service under mono-service until its log shows the wanted line, then
         /// runs whileRunning against it and stops it. Returns the service's log.
+        /// With no installation folder given, it runs from a new one with its own conf file.
         /// </summary>
-        internal static string RunService(string wanted, Action whileRunning = null)
+        internal static string RunService(string wanted, Action whileRunning = null, string install = null)
         {
-            string root = Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid().ToString("N"));
-            string install = Directory.CreateDirectory(Path.Combine(root, "install")).FullName;
-            File.WriteAllText(Path.Combine(install, "Agent.conf"), "{\"ServerName\":\"localhost\",\"ServerPort\":\"" + Stub.Port + "\",\"ScheduleInterval\":\"1\"}");
-            RegistryUtils.updateValueInRegistry("INSTALLATIONPATH", install);
+            if (install == null)
+            {
+                install = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid().ToString("N"), "install")).FullName;
+                File.WriteAllText(Path.Combine(install, "Agent.conf"), "{\"ServerName\":\"localhost\",\"ServerPort\":\"" + Stub.Port + "\",\"ScheduleInterval\":\"1\"}");
+                RegistryUtils.updateValueInRegistry("INSTALLATIONPATH", install);
+            }
+            string root = Path.GetDirectoryName(install);
             string log = Path.Combine(root, "logs", "agent_service.txt");
-            var info = new ProcessStartInfo("mono-service", "--no-daemon -d:" + install + " -l:" + Path.Combine(root, "lock") + " " + ServiceExe) { UseShellExecute = false };
+            if (File.Exists(log)) File.Delete(log);
+            var info = new ProcessStartInfo("mono-service", "--no-daemon -d:" + install + " -l:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".lock") + " " + ServiceExe) { UseShellExecute = false };
             using (Process service = Process.Start(info))
             {
                 for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains(wanted)); i++)

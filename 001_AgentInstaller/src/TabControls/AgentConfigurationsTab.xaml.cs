@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using AgentLibrary;
 using AgentLibrary.utils;
-using AgentLibrary.handling;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
