@@ -31,10 +31,11 @@ namespace AgentLibrary.utils
             return VerifyFiles(out error, "PAM360SSPE.exe");
         }
 
+        /// <summary>Checks the program and this library, which ship together in the installation folder.</summary>
         private static bool VerifyFiles(out string error, string exeName)
         {
-            string folder = InstallationData.InstallationPath ?? Directory.GetCurrentDirectory();
-            foreach (string file in new[] { Path.Combine(folder, exeName), typeof(SecurityUtils).Assembly.Location })
+            string library = typeof(SecurityUtils).Assembly.Location;
+            foreach (string file in new[] { Path.Combine(Path.GetDirectoryName(library), exeName), library })
             {
                 error = VerifySignature(file);
                 if (error != null)
