@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -32,7 +34,7 @@ namespace AgentLibrary.utils
             {
                 try
                 {
-                    var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+                    var pipe = CreatePipe();
                     pipe.WaitForConnection();
                     Task.Run(() => Serve(pipe));
                 }
@@ -42,6 +44,22 @@ namespace AgentLibrary.utils
                     Thread.Sleep(1000);
                 }
             }
+        }
+
+        /// <summary>
+        /// On Windows a pipe the service creates lets other users only read, so the logged-in
+        /// users who run the elevator are given read and write.
+        /// </summary>
+        private static NamedPipeServerStream CreatePipe()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+            }
+            var security = new PipeSecurity();
+            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.None, 0, 0, security);
         }
 
         private static void Serve(NamedPipeServerStream pipe)
