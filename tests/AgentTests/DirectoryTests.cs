@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AgentTests
 {
-    public class ConnectorTests
+    public class DirectoryTests
     {
         [Theory]
         [InlineData("{not json", "Json Data Validation Failed")]
@@ -37,6 +37,19 @@ namespace AgentTests
                 { "data", new JObject { { "dnsName", dnsName }, { "userName", "Administrator@example.test" }, { "password", "Adm1n-Pass!" }, { "accountName", account }, { "groupGUID", guid } } }
             };
             return (JArray)JObject.Parse(PAMConnector.connector(request.ToString()))["data"]["data"];
+        }
+
+        [Fact]
+        public void DomainGroupMembershipChangesOnSamba()
+        {
+            var pam = new DotNetWindows.PamOperation();
+            const string user = "CN=alice,CN=Users,DC=example,DC=test", group = "CN=Operators,CN=Users,DC=example,DC=test";
+
+            Assert.True(pam.userOperationToDomainGroup("127.0.0.1", "Administrator@example.test", "Adm1n-Pass!", user, group, true));
+            Assert.Contains("alice", Samba("group listmembers Operators"));
+            Assert.True(pam.userOperationToDomainGroup("127.0.0.1", "Administrator@example.test", "Adm1n-Pass!", user, group, false));
+            Assert.DoesNotContain("alice", Samba("group listmembers Operators"));
+            Assert.False(pam.userOperationToDomainGroup("127.0.0.1", "Administrator@example.test", "wrong", user, group, true));
         }
 
         [Fact]
