@@ -96,8 +96,19 @@ namespace AgentTests
             Assert.Equal(expiry, ElevateTrayUtil.ElevationStatus("carol"));
             Assert.Equal(-1, ElevateTrayUtil.ElevationStatus("dave"));
 
+            // Listens as dave's tray does (MainWindow.StartPipeServer).
+            var tray = System.Threading.Tasks.Task.Run(() =>
+            {
+                using (var server = new System.IO.Pipes.NamedPipeServerStream(ElevateTrayUtil.NotifyPipePrefix + "dave", System.IO.Pipes.PipeDirection.In))
+                {
+                    server.WaitForConnection();
+                    return new System.IO.StreamReader(server).ReadToEnd();
+                }
+            });
             ElevateTrayUtil.DoElevateAndDelegateJobs();
 
+            Assert.True(tray.Wait(5000));
+            Assert.Equal("Your elevated privileges have expired.", tray.Result);
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegMgmtConstants.ELEVATIONS_REGISTRY_PATH))
             {
                 Assert.Null(key.GetValue("dave"));
