@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
-packages="mono-devel mono-4.0-service ca-certificates-mono libmono-system-ldap4.0-cil
+packages="mono-devel mono-4.0-service mono-csharp-shell ca-certificates-mono libmono-system-ldap4.0-cil
   libmono-system-ldap-protocols4.0-cil libmono-system-management4.0-cil libmono-system-serviceprocess4.0-cil
   libmono-system-windows-forms4.0-cil libmono-system-drawing4.0-cil libmono-system-web4.0-cil
   libmono-system-configuration-install4.0-cil samba samba-ad-provision samba-vfs-modules samba-dsdb-modules
