@@ -79,7 +79,6 @@ namespace AgentTests
         [Fact]
         public void StartReadsTheValuesTheInstallerWrites()
         {
-            Stub.RegisterAgent();
             JObject details = Stub.RegisterAgent();
             Features.isZTEnabled = true;
             Features.isPasswordResetenabled = false;
