@@ -32,8 +32,8 @@ namespace AgentLibrary.utils
         /// <summary>"true" when the server accepted the ticket, else the text to show.</summary>
         public static string ElevateUserJob(string ticketId)
         {
-            PMPResponse response = ServerUtilsWithJSONResponse.Call(RegistryUtils.GetAuthtokenFromRegistry().Value, "/api/agent/elevate", HttpRequestMethod.Post,
-                new Dictionary<string, string> { { "AGENTID", RegistryUtils.GetValueFromRegistry(AGENTID) }, { "USERNAME", getCurrentUser() }, { "TICKETID", ticketId.Trim() } });
+            PMPResponse response = ServerUtilsWithJSONResponse.CallAsAgent("/api/agent/elevate", HttpRequestMethod.Post,
+                new Dictionary<string, string> { { "USERNAME", getCurrentUser() }, { "TICKETID", ticketId.Trim() } });
             return response.IsSuccess ? "true" : response.Message;
         }
 
@@ -69,8 +69,7 @@ namespace AgentLibrary.utils
                     Notify(user, "Your elevated privileges have expired.");
                 }
 
-                PMPResponse response = ServerUtilsWithJSONResponse.Call(RegistryUtils.GetAuthtokenFromRegistry().Value, "/api/agent/elevations", HttpRequestMethod.Get,
-                    new Dictionary<string, string> { { "AGENTID", RegistryUtils.GetValueFromRegistry(AGENTID) } });
+                PMPResponse response = ServerUtilsWithJSONResponse.CallAsAgent("/api/agent/elevations", HttpRequestMethod.Get, new Dictionary<string, string>());
                 foreach (JToken elevation in response.details as JArray ?? new JArray())
                 {
                     string user = (string)elevation["USERNAME"];

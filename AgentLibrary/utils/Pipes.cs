@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PmpSdk;
 using PmpSdk.Enumerators;
-using static AgentLibrary.RegMgmtConstants;
 
 namespace AgentLibrary.utils
 {
@@ -87,8 +86,7 @@ namespace AgentLibrary.utils
             {
                 return new JObject { { "status", false }, { "message", "Unknown request " + path } };
             }
-            PMPResponse response = ServerUtilsWithJSONResponse.Call(RegistryUtils.GetAuthtokenFromRegistry().Value, url, HttpRequestMethod.Post,
-                new Dictionary<string, string> { { "AGENTID", RegistryUtils.GetValueFromRegistry(AGENTID) }, { "INPUT_DATA", body } });
+            PMPResponse response = ServerUtilsWithJSONResponse.CallAsAgent(url, HttpRequestMethod.Post, new Dictionary<string, string> { { "INPUT_DATA", body } });
             var answer = new JObject { { "status", response.IsSuccess }, { "message", response.Message } };
             if (response.IsSuccess && response.details != null)
             {

@@ -38,6 +38,13 @@ namespace AgentLibrary.utils
             }
         }
 
+        /// <summary>A call made as this machine's agent, with the AUTHTOKEN and AGENTID the installer stored.</summary>
+        internal static PMPResponse CallAsAgent(string path, HttpRequestMethod method, Dictionary<string, string> form)
+        {
+            form["AGENTID"] = RegistryUtils.GetValueFromRegistry(RegMgmtConstants.AGENTID);
+            return Call(RegistryUtils.GetAuthtokenFromRegistry().Value, path, method, form);
+        }
+
         public static PMPResponse Register(string installKey)
         {
             return Call(installKey, "/api/agent/register", HttpRequestMethod.Post, new Dictionary<string, string> { { "INSTALLKEY", installKey } });
