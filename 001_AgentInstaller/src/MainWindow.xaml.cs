@@ -18,10 +18,15 @@ namespace AgentInstaller
 
         private void Uninstall_Click(object sender, RoutedEventArgs e) => Start(2);
 
-        /// <summary>The worker is started on the progress control's first load, after it has attached its handlers.</summary>
+        /// <summary>
+        /// Install and reinstall register with the key typed beside the buttons, as the command
+        /// line does with its argument. The worker is started on the progress control's first
+        /// load, after it has attached its handlers.
+        /// </summary>
         private void Start(int installationType)
         {
             InstallationData.InstallationType = installationType;
+            InstallationData.InstallationKey = InstallationData.InstallationRequestParameter = InstallationKeyBox.Text.Trim();
             ActionButtons.IsEnabled = false;
             var progress = new InstallationProgressWindow();
             RoutedEventHandler startOnce = null;
