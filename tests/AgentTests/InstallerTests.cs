@@ -28,11 +28,11 @@ namespace AgentTests
         /// Mono keeps each process's view of its registry in memory, so the registry the installer
         /// writes is read, and cleaned, by a new process.
         /// </summary>
-        static string Fresh(string statements)
+        internal static string Fresh(string statements, string references = "")
         {
             string script = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".cs");
             File.WriteAllText(script, "using Microsoft.Win32;\n" + statements);
-            var info = new ProcessStartInfo("csharp", script) { UseShellExecute = false, RedirectStandardOutput = true };
+            var info = new ProcessStartInfo("csharp", references + " " + script) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Folder };
             using (Process csharp = Process.Start(info))
             {
                 string output = csharp.StandardOutput.ReadToEnd().Trim();
@@ -89,6 +89,20 @@ namespace AgentTests
             Assert.False(File.Exists(Path.Combine(Folder, "Agent.conf")));
             Assert.False(VerbPresent);
             Assert.False(TrayAutostarts);
+        }
+
+        [Fact]
+        public void UpdateKeepsTheCommandLinesFeatures()
+        {
+            Clean();
+            string key = Stub.NewInstallKey();
+            Installer("install " + key + " -sspe -zt -passwordreset");
+            Assert.Contains("Security token issued.", Installer("update " + key + " -sspe -zt -passwordreset"));
+            Assert.Equal("True", AgentValue("ISSSPEENABLED"));
+            Assert.Equal("True", AgentValue("ISZTENABLED"));
+            Assert.Equal("True", AgentValue("ISPASSWORDRESETENABLED"));
+            Assert.True(VerbPresent);
+            Assert.True(TrayAutostarts);
         }
 
         [Fact]

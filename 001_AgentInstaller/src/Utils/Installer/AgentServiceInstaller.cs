@@ -118,30 +118,7 @@ namespace AgentInstaller.Utils.Installer
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "The agent is already installed. Kindly uninstall and try again.");
                 return "Agent is already installed kindly uninstall and try again.";
             }
-            // Command-line installs take the usage type and feature flags from the parsed
-            // arguments. Otherwise the current values of AgentDetails and Features are used
-            // unchanged.
-            if (InstallationData.IsCmd)
-            {
-                if (InstallationData.IsUserAgent)
-                {
-                    AgentDetails.UsageType = "USER";
-                    AgentDetails.AssociatedUser = InstallationData.UserAgentUserName;
-                }
-                else
-                {
-                    AgentDetails.UsageType = "DEVICE";
-                }
-                // These flags are set before Register, so every later step in this run sees the
-                // command-line choices.
-                Features.isSSPEEnabled = InstallationData.IsSelfServiceElevationEnabled;
-                Features.isZTEnabled = InstallationData.IsZeroTrustEnabled;
-                Features.isPasswordResetenabled = InstallationData.IsPasswordResetEnabled;
-                Features.isCertificateModuleEnabled = InstallationData.IsCertificateModuleEnabled;
-                Features.isSensorAgentEnabled = InstallationData.IsSensorAgentEnabled;
-                Features.isSensorKeyLoggingEnabled = InstallationData.IsSensorKeyLoggingEnabled;
-            }
-
+            TakeCommandLineChoices();
 
             LogUtil.Log(LogUtil.LOGLEVELINFO, "Installation Started.");
             sb.Append("Installing the Agent...\n");
@@ -296,6 +273,35 @@ namespace AgentInstaller.Utils.Installer
 
 
         /// <summary>
+        /// Command-line installs and reinstalls take the usage type and feature flags from the
+        /// parsed arguments. Otherwise the current values of AgentDetails and Features are used
+        /// unchanged.
+        /// </summary>
+        private static void TakeCommandLineChoices()
+        {
+            if (InstallationData.IsCmd)
+            {
+                if (InstallationData.IsUserAgent)
+                {
+                    AgentDetails.UsageType = "USER";
+                    AgentDetails.AssociatedUser = InstallationData.UserAgentUserName;
+                }
+                else
+                {
+                    AgentDetails.UsageType = "DEVICE";
+                }
+                // These flags are set before Register, so every later step in this run sees the
+                // command-line choices.
+                Features.isSSPEEnabled = InstallationData.IsSelfServiceElevationEnabled;
+                Features.isZTEnabled = InstallationData.IsZeroTrustEnabled;
+                Features.isPasswordResetenabled = InstallationData.IsPasswordResetEnabled;
+                Features.isCertificateModuleEnabled = InstallationData.IsCertificateModuleEnabled;
+                Features.isSensorAgentEnabled = InstallationData.IsSensorAgentEnabled;
+                Features.isSensorKeyLoggingEnabled = InstallationData.IsSensorKeyLoggingEnabled;
+            }
+        }
+
+        /// <summary>
         /// Used for a machine the server already knows. It follows the Install flow but calls
         /// RequestSecurityToken instead of RegisterDevice. It does not check for an existing
         /// service, rotate passwords or write HOSTNAME.
@@ -309,6 +315,7 @@ namespace AgentInstaller.Utils.Installer
                 LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName, InstallationData.InstallationPath));
                 return String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName, InstallationData.InstallationPath);
             }
+            TakeCommandLineChoices();
             LogUtil.Log(LogUtil.LOGLEVELINFO, "Installation Started.");
             sb.Append("Installing the Agent...\n");
             string installkey = InstallationData.InstallationKey;
