@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using AgentInstaller.Utils;
 using AgentLibrary.ApplicationData;
 using AgentLibrary.utils;
@@ -46,8 +47,16 @@ namespace AgentInstaller
             new System.Windows.Application().Run(new MainWindow());
         }
 
+        /// <summary>A GUI program has no console of its own; this joins the one it was started from.</summary>
+        [DllImport("kernel32.dll")]
+        private static extern bool AttachConsole(int processId);
+
         private static int RunCommandLine(string[] args)
         {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                AttachConsole(-1);
+            }
             int type = Array.IndexOf(new[] { "install", "update", "uninstall" }, args[0].ToLowerInvariant());
             if (type < 0 || (type < 2 && args.Length < 2))
             {
