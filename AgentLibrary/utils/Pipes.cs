@@ -99,18 +99,28 @@ namespace AgentLibrary.utils
     /// <summary>The elevator's side of the self-service elevation pipe.</summary>
     public class ClientPipe
     {
-        /// <summary>The service's answer line; faults on a failed connection or after timeoutMs.</summary>
+        /// <summary>
+        /// Connects and writes the request before it returns, so the request is sent even when the
+        /// caller exits at once. The answer line comes later; faults on a failed connection or after timeoutMs.
+        /// </summary>
         public Task<string> RequestAsync(string path, string body, int timeoutMs)
         {
+            var pipe = new NamedPipeClientStream(".", ServerPipe.PipeName, PipeDirection.InOut);
+            try
+            {
+                pipe.Connect(timeoutMs);
+                new StreamWriter(pipe) { AutoFlush = true }.WriteLine(new JObject { { "path", path }, { "body", body } }.ToString(Formatting.None));
+            }
+            catch (Exception e)
+            {
+                pipe.Dispose();
+                return Task.FromException<string>(e);
+            }
             Task<string> request = Task.Run(() =>
             {
-                using (var pipe = new NamedPipeClientStream(".", ServerPipe.PipeName, PipeDirection.InOut))
+                using (pipe)
                 {
-                    pipe.Connect(timeoutMs);
-                    var reader = new StreamReader(pipe);
-                    var writer = new StreamWriter(pipe) { AutoFlush = true };
-                    writer.WriteLine(new JObject { { "path", path }, { "body", body } }.ToString(Formatting.None));
-                    return reader.ReadLine() ?? throw new IOException("The agent service closed the pipe without an answer.");
+                    return new StreamReader(pipe).ReadLine() ?? throw new IOException("The agent service closed the pipe without an answer.");
                 }
             });
             return Task.WhenAny(request, Task.Delay(timeoutMs)).ContinueWith(t => t.Result == request ? request.Result : throw new TimeoutException("The agent service did not answer in time."));
