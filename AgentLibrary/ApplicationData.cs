@@ -5,7 +5,8 @@ namespace AgentLibrary.ApplicationData
     /// <summary>What the installer was asked to do, from its window or its command line.</summary>
     public static class InstallationData
     {
-        public static string InstallationPath;
+        /// <summary>Starts as the folder the installer recorded, or null when there is none.</summary>
+        public static string InstallationPath = utils.RegistryUtils.GetValueFromRegistry(RegMgmtConstants.INSTALLATIONPATH);
         public static string InstallationKey;
         public static string InstallationRequestParameter;
         /// <summary>0 install, 1 reinstall, 2 uninstall.</summary>

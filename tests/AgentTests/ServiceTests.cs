@@ -36,7 +36,8 @@ namespace AgentTests
             string root = Path.GetDirectoryName(install);
             string log = Path.Combine(root, "logs", "agent_service.txt");
             if (File.Exists(log)) File.Delete(log);
-            var info = new ProcessStartInfo("mono-service", "--no-daemon -d:" + install + " -l:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".lock") + " " + ServiceExe) { UseShellExecute = false };
+            // Like a Windows service, it runs in another folder and finds its own from the registry.
+            var info = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".lock") + " " + ServiceExe) { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() };
             using (Process service = Process.Start(info))
             {
                 for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains(wanted)); i++)
