@@ -63,7 +63,11 @@ namespace AgentLibrary.utils
             {
                 foreach (string user in key.GetValueNames().Where(u => long.Parse(key.GetValue(u).ToString()) <= now))
                 {
-                    ChangeGroups(user, groups, false);
+                    if (!ChangeGroups(user, groups, false))
+                    {
+                        LogUtil.Log(LogUtil.LOGLEVELINFO, "Elevation of " + user + " expired, but removing it failed; trying again on the next tick.");
+                        continue;
+                    }
                     key.DeleteValue(user);
                     LogUtil.Log(LogUtil.LOGLEVELINFO, "Elevation of " + user + " expired.");
                     Notify(user, "Your elevated privileges have expired.");
