@@ -19,7 +19,7 @@ namespace DotNetWindows
         {
             try
             {
-                string logDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs");
+                string logDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "logs");
                 Directory.CreateDirectory(logDir);
                 File.AppendAllText(Path.Combine(logDir, file + ".txt"), String.Format("[{0}] {1}{2}", level, message, Environment.NewLine));
             }
