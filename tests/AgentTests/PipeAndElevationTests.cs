@@ -84,9 +84,23 @@ namespace AgentTests
         }
 
         [Fact]
-        public void RecordedElevationIsReportedUntilItExpiresAndThenRemoved()
+        public void UpdateSentByAnElevatorThatExitsAtOnceReachesTheServer()
         {
             Stub.RegisterAgent();
+            string run = Guid.NewGuid().ToString("N");
+            string body = new JObject { { "updateDetails", new JObject { { "run", run } } } }.ToString();
+            ServiceTests.RunService("Going to start the Fetch Job.", () => InstallerTests.Fresh(
+                "new AgentLibrary.utils.ClientPipe().RequestAsync(\"/sspe-update\", " + Newtonsoft.Json.JsonConvert.ToString(body) + ", 5000); System.Environment.Exit(0);",
+                "-r:AgentLibrary.dll -r:Newtonsoft.Json.dll"));
+            Assert.Contains(Stub.State["sspe_updates"], u => (string)u["updateDetails"]["run"] == run);
+        }
+
+        [Fact]
+        public void ExpiredElevationWhoseRemovalFailsIsKeptAndTheTrayHearsOfAFailedOne()
+        {
+            Stub.RegisterAgent();
+            AgentDetails.ElevateGroups = new[] { "Administrators" };
+            string user = ElevateTrayUtil.getCurrentUser();
             long expiry = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60000;
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegMgmtConstants.ELEVATIONS_REGISTRY_PATH))
             {
@@ -95,11 +109,14 @@ namespace AgentTests
             }
             Assert.Equal(expiry, ElevateTrayUtil.ElevationStatus("carol"));
             Assert.Equal(-1, ElevateTrayUtil.ElevationStatus("dave"));
+            string ticket = "T-" + Guid.NewGuid().ToString("N");
+            Stub.Call("/stub/tickets", HttpRequestMethod.Post, new Dictionary<string, string> { { "TICKETID", ticket }, { "DURATION", "30" } });
+            Assert.Equal("true", ElevateTrayUtil.ElevateUserJob(ticket));
 
-            // Listens as dave's tray does (MainWindow.StartPipeServer).
+            // Listens as the user's tray does (MainWindow.StartPipeServer).
             var tray = System.Threading.Tasks.Task.Run(() =>
             {
-                using (var server = new System.IO.Pipes.NamedPipeServerStream(ElevateTrayUtil.NotifyPipePrefix + "dave", System.IO.Pipes.PipeDirection.In))
+                using (var server = new System.IO.Pipes.NamedPipeServerStream(ElevateTrayUtil.NotifyPipePrefix + user, System.IO.Pipes.PipeDirection.In))
                 {
                     server.WaitForConnection();
                     return new System.IO.StreamReader(server).ReadToEnd();
@@ -108,10 +125,11 @@ namespace AgentTests
             ElevateTrayUtil.DoElevateAndDelegateJobs();
 
             Assert.True(tray.Wait(5000));
-            Assert.Equal("Your elevated privileges have expired.", tray.Result);
+            Assert.Equal("Your account could not be elevated.", tray.Result);
+            // Removing dave from the groups needs Windows (WMI), so his expired entry stays for the next tick.
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegMgmtConstants.ELEVATIONS_REGISTRY_PATH))
             {
-                Assert.Null(key.GetValue("dave"));
+                Assert.NotNull(key.GetValue("dave"));
                 Assert.NotNull(key.GetValue("carol"));
             }
         }
