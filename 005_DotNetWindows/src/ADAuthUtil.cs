@@ -29,8 +29,17 @@ namespace DotNetWindows
             // 636, false with 389.
             connection.SessionOptions.SecureSocketLayer = useSSL;
             // Binding here makes credential failures throw immediately as LdapException rather
-            // than on the first request.
-            connection.Bind();
+            // than on the first request. A connection that fails to bind is disposed here, since
+            // the caller never receives it.
+            try
+            {
+                connection.Bind();
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
+            }
             WindowsOperations.WriteLog("dotnetdll", $"[{DateTime.Now}] AdAuth.CreateConnection - Successfully connected to {host}:{port} with SSL={useSSL}", LogLevel.DEBUG);
             
             return connection;

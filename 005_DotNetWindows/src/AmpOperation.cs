@@ -32,7 +32,7 @@ namespace DotNetWindows
                     }
                     else
                     {
-                        Name = managementObject["Name"].ToString();
+                        Name = JsonString(managementObject["Name"].ToString());
                     }
 
                     string RequiredCommandLine;
@@ -42,7 +42,7 @@ namespace DotNetWindows
                     }
                     else
                     {
-                        RequiredCommandLine = managementObject["RequiredCommandLine"].ToString();
+                        RequiredCommandLine = JsonString(managementObject["RequiredCommandLine"].ToString());
                     }
 
                     string Alias;
@@ -52,7 +52,7 @@ namespace DotNetWindows
                     }
                     else
                     {
-                        Alias = managementObject["Alias"].ToString();
+                        Alias = JsonString(managementObject["Alias"].ToString());
                     }
 
                     String jsonData = "{REMOTE_APP_NAME:" + Name + ",PARAMETERS:" + RequiredCommandLine + ",ALIAS_NAME:" + Alias + "}";
@@ -66,6 +66,8 @@ namespace DotNetWindows
                     }
                     limit++;
                 }
+                managementObjectCollection.Dispose();
+                managementObjectSearcher.Dispose();
                 jsonTData.Append("]");
                 return jsonTData.ToString();
             }
@@ -79,6 +81,11 @@ namespace DotNetWindows
             {
             }
 
+		}
+
+		private static string JsonString(string value)
+		{
+			return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t") + "\"";
 		}
  	}
 } 

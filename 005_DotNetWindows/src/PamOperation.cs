@@ -68,7 +68,7 @@ namespace DotNetWindows
             
                 foreach (ManagementObject membermo in allmo.Get())
                 {
-                   user_details+="ACCOUNT_NAME:"; 
+                   user_details+="ACCOUNT_NAME:"+membermo["PartComponent"]+"\n";
 
                     Console.WriteLine("\t" + membermo["PartComponent"]);
                 }
@@ -214,10 +214,12 @@ namespace DotNetWindows
 							}else{
 							String groupNameDN = getUserGroupsSpecificInDomain(computerName,loginUser,password,groupName,isSSL,searchRoot);
 							String userNameDN = getUserSpecificInDomain(computerName, loginUser, password, userName,isSSL,searchRoot);
-							if(userOperationToDomainGroup(computerName, loginUser, password, userNameDN, groupNameDN,isAdd)){
+							searchRoot.Dispose();
+							if(userOperationToDomainGroup(computerName, loginUser, password, userNameDN, groupNameDN,isAdd,isSSL)){
 								result[0] = 1;
 							}else{
 								result[0] = 0;
+								sucess_flag=1;
 							}
 							}
 							
@@ -419,7 +421,7 @@ namespace DotNetWindows
                 {
                     string groupName = result.Key;
 
-                    if (result.Value[1] != 1)
+                    if (result.Value[0] == 1)
                     {
 						if(isWinDomain){
 							
@@ -431,11 +433,12 @@ namespace DotNetWindows
 							String groupNameDN = getUserGroupsSpecificInDomain(computerName,loginUser,password,groupName,isSSL,searchRoot);
 							
 							String userNameDN = getUserSpecificInDomain(computerName, loginUser, password, userName,isSSL,searchRoot);
-							
-							userOperationToDomainGroup(computerName, loginUser, password, userNameDN, groupNameDN,false);
+							searchRoot.Dispose();
+							userOperationToDomainGroup(computerName, loginUser, password, userNameDN, groupNameDN,false,isSSL);
 							continue;
 							
 						}else{
+							if (localMachine != null) localMachine.Dispose();
 							localMachine = new DirectoryEntry(String.Format(CultureInfo.CurrentUICulture,"WinNT://{0}/{1},group", computerName, groupName), loginUser, password, AuthenticationTypes.Secure);
                         
 							if (localMachine == null || string.IsNullOrEmpty(localMachine.SchemaClassName) ||
@@ -496,7 +499,7 @@ namespace DotNetWindows
             {
 				WindowsOperations.WriteLog("dotnetdll","[" + DateTime.Now + "] [Exception :] " + ex.Message + " /"
 					 + "[Trace :] " + ex.StackTrace);
-                return UserSpecific;
+                return "";
             }
             finally
             {
@@ -545,6 +548,8 @@ namespace DotNetWindows
 					 }
 				 }
 					
+				resultCol.Dispose();
+				mySearcher.Dispose();
 				WindowsOperations.WriteLog("dotnetdll","[" + DateTime.Now + "] [Result of groupName :] " + groupName +" /"+ "[DN :] " + groupNameDn );
 				
 				return groupNameDn;
@@ -597,6 +602,8 @@ namespace DotNetWindows
 					}
 				}
 			
+				resultCol.Dispose();
+				mySearcher.Dispose();
 				WindowsOperations.WriteLog("dotnetdll","[" + DateTime.Now + "] [Result of checkName :] " + checkName +" /"+ "[DN :] " + checkNameDn );
 				
 				return checkNameDn;
@@ -624,6 +631,7 @@ namespace DotNetWindows
 				}
 				DirectoryEntry Root_DSE = new DirectoryEntry( path, userName, password,authenticationTypes );
 				String domain = Root_DSE.Properties["defaultNamingContext"].Value.ToString();
+				Root_DSE.Dispose();
 				 
 				if(isSSL){
 					path = "LDAP://"+domainController+":636/"+ domain;
@@ -641,11 +649,12 @@ namespace DotNetWindows
 		}
 		
 		
-		public bool userOperationToDomainGroup(string domainController, string loginName, string password, String userDn,String groupDn, bool isAdd)
+		public bool userOperationToDomainGroup(string domainController, string loginName, string password, String userDn,String groupDn, bool isAdd, bool isSSL=false)
 			{
+				DirectoryEntry entry = null;
 				try{
 					
-					DirectoryEntry entry = new DirectoryEntry("LDAP://"+domainController+"/"+groupDn, loginName, password, AuthenticationTypes.None);
+					entry = new DirectoryEntry("LDAP://"+domainController+(isSSL?":636/":"/")+groupDn, loginName, password, isSSL?AuthenticationTypes.Encryption:AuthenticationTypes.None);
 					
 					if(isAdd){
 						entry.Properties["member"].Add(userDn);
@@ -654,12 +663,13 @@ namespace DotNetWindows
 					}
 					
 					entry.CommitChanges();
-					entry.Close();
 					
 					return true;
 				}catch(Exception ex){
 					WindowsOperations.WriteLog("dotnetdll","[" + DateTime.Now + "] [Exception :] " + ex.Message + " /" + "[Trace :] " + ex.StackTrace);
 					return false;
+				}finally{
+					if (entry != null) entry.Close();
 				}
 			}
 
