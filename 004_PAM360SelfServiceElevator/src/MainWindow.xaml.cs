@@ -44,6 +44,8 @@ namespace PAM360SelfServiceElevator
         }
     
         ClientPipe _pipeClient = new ClientPipe();
+        // Open until the process exits, so that the file hashed and approved is the one that runs.
+        FileStream approvedFile;
        
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
@@ -70,6 +72,7 @@ namespace PAM360SelfServiceElevator
                 ApproveButton.Content = "Loading...";
                 ApproveButton.IsEnabled = false;
                 string loggedinuser = System.Environment.UserName;
+                approvedFile = new FileStream(applicationName, FileMode.Open, FileAccess.Read, FileShare.Read);
                 string shaCode = SecurityUtils.SHA256CheckSum(applicationName);
                 string exeName = Path.GetFileName(applicationName);
 
@@ -88,7 +91,7 @@ namespace PAM360SelfServiceElevator
                     if (t.IsFaulted || t.IsCanceled)
                     {
                         MessageBox.Show("Cannot elevate and run the application! Failed to connect to the agent service!");
-                        LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Failed to connect to PAM360 service. Exception : {0}", t.Exception.ToString()));
+                        LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Failed to connect to PAM360 service. Exception : {0}", t.Exception));
                         Environment.Exit(0);
                         return;
                     }
@@ -195,7 +198,7 @@ namespace PAM360SelfServiceElevator
                 {
                     if (t.IsFaulted || t.IsCanceled)
                     {
-                        LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Failed to inform completion to server. Exception : {0}", t.Exception.ToString()));
+                        LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Failed to inform completion to server. Exception : {0}", t.Exception));
                         return;
                     }
                 });
@@ -219,12 +222,12 @@ namespace PAM360SelfServiceElevator
             try
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo();
-                if (applicationName.Contains(".msi"))
+                if (string.Equals(Path.GetExtension(applicationName), ".msi", StringComparison.OrdinalIgnoreCase))
                 {
                     startInfo.FileName = "msiexec.exe";
                     startInfo.Arguments = "/i \"" + applicationName + "\"";
                 }
-                else if (applicationName.Contains(".msc"))
+                else if (string.Equals(Path.GetExtension(applicationName), ".msc", StringComparison.OrdinalIgnoreCase))
                 {
                     startInfo.FileName = @"C:\Windows\System32\mmc.exe";
                     startInfo.Arguments = "\"" + applicationName + "\"";
@@ -280,7 +283,6 @@ namespace PAM360SelfServiceElevator
                 }
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Application {0} elevation failed as {1}", applicationName, Username));
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Exception {0}", e1));
-                return;
             }
             catch (Exception e)
             {
@@ -356,7 +358,6 @@ namespace PAM360SelfServiceElevator
                 }
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Application {0} elevation failed as {1}", applicationName, Username));
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Exception {0}", e1));
-                return;
             }
             catch (Exception e)
             {
@@ -412,7 +413,14 @@ namespace PAM360SelfServiceElevator
                 startInfo.UseShellExecute = false;
                 Process tempCmd = Process.Start(startInfo);
                 Thread.Sleep(1000);
-                tempCmd.Kill();
+                try
+                {
+                    tempCmd.Kill();
+                }
+                catch (InvalidOperationException)
+                {
+                    // The shell has already exited, having started the application.
+                }
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Application {0} elevated successfully as {1}", applicationName, Username));
 
                 elevateResult["reason"] = "";
@@ -435,7 +443,6 @@ namespace PAM360SelfServiceElevator
                 }
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Application {0} elevation failed as {1}", applicationName, Username));
                 LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Exception {0}", e1));
-                return;
             }
             catch (Exception e)
             {
