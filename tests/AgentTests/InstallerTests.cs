@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using AgentInstaller;
 using AgentLibrary;
+using AgentLibrary.ApplicationData;
+using AgentLibrary.utils;
 using Xunit;
 
 namespace AgentTests
@@ -119,6 +122,17 @@ namespace AgentTests
             string output = Installer("update " + key);
             Assert.Contains("Security token issued.", output);
             Assert.NotEqual(token, AgentValue("AUTHTOKEN"));
+        }
+
+        [Fact]
+        public void OlderReinstallStoresNoRefusalAsTheToken()
+        {
+            Stub.RegisterAgent();
+            string token = RegistryUtils.GetAuthtokenFromRegistry().Value;
+            InstallationData.InstallationRequestParameter = "not-a-key";
+            var reinstall = typeof(Program).Assembly.GetType("AgentInstaller.Utils.Installer.AgentServiceInstaller").GetMethod("Reinstall_Deprecated");
+            Assert.Contains("Invalid user or Invalid installation key", (string)reinstall.Invoke(null, null));
+            Assert.Equal(token, RegistryUtils.GetAuthtokenFromRegistry().Value);
         }
     }
 }

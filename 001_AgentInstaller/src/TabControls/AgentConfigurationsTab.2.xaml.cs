@@ -391,8 +391,8 @@ namespace AgentInstaller.TabControls
         }
 
         /// <summary>
-        /// Device mode restores the summary saved on entering User mode and turns on all three
-        /// features. The checkboxes themselves are not changed.
+        /// Device mode restores the summary saved on entering User mode and sets the three
+        /// features back from their checkboxes. The checkboxes themselves are not changed.
         /// </summary>
         private void UsageType_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -406,9 +406,9 @@ namespace AgentInstaller.TabControls
                 FeatureLevel.IsHitTestVisible = true;
                 FeatureLevel.Text = featureListBackUp;
                 FeatureLevelBorder.IsEnabled = true;
-                ApplicationData.Features.isSSPEEnabled = true;
-                ApplicationData.Features.isZTEnabled = true;
-                ApplicationData.Features.isPasswordResetenabled = true;
+                ApplicationData.Features.isSSPEEnabled = IsSSPEEnabled.IsChecked == true;
+                ApplicationData.Features.isZTEnabled = IsZTEnabled.IsChecked == true;
+                ApplicationData.Features.isPasswordResetenabled = IsPasswordResetEnabled.IsChecked == true;
             }
             else
             {

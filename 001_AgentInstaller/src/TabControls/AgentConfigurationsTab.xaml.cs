@@ -416,9 +416,9 @@ namespace AgentInstaller.TabControls
 
         /// <summary>
         /// USER saves the current summary and keeps only Zero Trust on. DEVICE restores that
-        /// summary and turns password reset, SSPE and Zero Trust back on, leaving certificate and
-        /// sensor flags as they were. Neither branch touches the check boxes, so the next
-        /// DropDownClosed recomputes all flags from them.
+        /// summary and sets password reset, SSPE and Zero Trust back from their check boxes,
+        /// leaving certificate and sensor flags as they were. Neither branch touches the check
+        /// boxes, so the next DropDownClosed recomputes all flags from them.
         /// </summary>
         private void UsageType_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -431,9 +431,9 @@ namespace AgentInstaller.TabControls
                     FeatureLevel.IsHitTestVisible = true;
                     FeatureLevel.Text = featureListBackUp;
                     FeatureLevelBorder.IsEnabled = true;
-                    ApplicationData.Features.isSSPEEnabled = true;
-                    ApplicationData.Features.isZTEnabled = true;
-                    ApplicationData.Features.isPasswordResetenabled = true;
+                    ApplicationData.Features.isSSPEEnabled = true.Equals(IsSSPEEnabled.IsChecked);
+                    ApplicationData.Features.isZTEnabled = true.Equals(IsZTEnabled.IsChecked);
+                    ApplicationData.Features.isPasswordResetenabled = true.Equals(IsPasswordResetEnabled.IsChecked);
                 }
                 else
                 {

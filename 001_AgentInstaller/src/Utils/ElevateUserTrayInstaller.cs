@@ -29,12 +29,13 @@ namespace AgentInstaller.Utils
 
         public static bool AddOrDeletePAM360ElevateUserTrayinRegistry(bool enable)
         {
+            Microsoft.Win32.RegistryKey rk = null;
             try
             {
                 // The machine-wide Run key starts the tray at every user's logon. Opening it for
                 // writing needs administrator rights; any failure here falls to the catch and
                 // returns false.
-                Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
                 if (enable)
                 {
                     rk.SetValue(AppData.ElevateTray, AppData.ElevateTrayPath);
@@ -54,6 +55,10 @@ namespace AgentInstaller.Utils
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Unable to add the Elevate User Tray in registry");
                 LogUtil.Log(LogUtil.LOGLEVELINFO, ex.ToString());
                 return false;
+            }
+            finally
+            {
+                if (rk != null) rk.Close();
             }
         }
 
@@ -94,7 +99,16 @@ namespace AgentInstaller.Utils
                 {
                     foreach (Process process in pName)
                     {
-                        process.Kill();
+                        // As in CloseAllInstancesForAllUsers, one process that cannot be killed
+                        // does not keep the tray from starting.
+                        try
+                        {
+                            process.Kill();
+                        }
+                        catch (Exception ex)
+                        {
+                            LogUtil.Log(LogUtil.LOGLEVELINFO, string.Format("Error killing process {0}: {1}", process.Id, ex.Message));
+                        }
                     }
                 }
                 // This starts only one copy, in the installer's own session. Other users get the

@@ -352,12 +352,16 @@ internal class AgentServiceInstaller
     public static string Reinstall_Deprecated()
     {
         var message = new StringBuilder();
+        var restartService = false;
         try
         {
             // The service is stopped before new credentials are written, so it does not run while
-            // the registry is being updated.
+            // the registry is being updated. A failed reinstall starts it again below.
             if (Win32ServiceInstaller.ServiceIsInstalled(ServiceData.ServiceName))
+            {
                 Win32ServiceInstaller.StopService(ServiceData.ServiceName);
+                restartService = true;
+            }
 
             LogUtil.Log(LogUtil.LOGLEVELINFO, "Reinstallation Started.");
             message.Append("Reinstalling the Agent...\n");
@@ -366,10 +370,14 @@ internal class AgentServiceInstaller
             var authtoken = ServerUtils.getAuthtoken(InstallationData.InstallationRequestParameter);
             if (!string.IsNullOrEmpty(authtoken))
             {
-                // Only two failure markers are checked here; any other non-empty reply is stored
-                // as the token.
+                // The failure markers are checked first; any other non-empty reply is stored as
+                // the token.
                 if (authtoken.Contains("AUTHENTICATION_FAILED"))
                     message.Append("Agent authentication failed\n");
+                else if (authtoken.Contains("ALREADY_AVAILABLE"))
+                    message.Append("Agent already available in the server with a different user name.\n");
+                else if (authtoken.Contains("invalid user or installkey"))
+                    message.Append("Invalid user or Invalid installation key\n");
                 else if (authtoken.Contains("Invalid_Org_AgentKey"))
                     message.Append("Invalid Organization Agent Key\n.");
                 else
@@ -379,6 +387,7 @@ internal class AgentServiceInstaller
                     message = output.Value;
                     if (output.Key)
                     {
+                        restartService = false;
                         var agentPath = InstallationData.InstallationPath;
                         var agentExeName = ServiceData.ExeName;
                         var path = string.Format("\"{0}\\{1}\"  \"{0}\"", agentPath, agentExeName);
@@ -428,6 +437,18 @@ internal class AgentServiceInstaller
                 string.Format("Exception occured during the reinstall : {0}.", ex.Message));
             LogUtil.Log(LogUtil.LOGLEVELDEBUG, string.Format("StackTrace : {0}.", ex.StackTrace));
             message.Append("Reinstallation of the agent failed");
+        }
+
+        if (restartService)
+        {
+            try
+            {
+                Win32ServiceInstaller.StartService(ServiceData.ServiceName);
+            }
+            catch (Exception ex)
+            {
+                message.Append(ex.Message);
+            }
         }
 
         return message.ToString();

@@ -410,19 +410,21 @@ namespace AgentInstaller.Utils.Installer
         /// <summary>
         /// Older reinstall path. It stops any existing service and refreshes the token. It then
         /// starts the existing service or installs a new one. The outer catch turns any failure
-        /// into a generic message.
+        /// into a generic message, and a service stopped here is started again after a failure.
         /// </summary>
         public static string Reinstall_Deprecated()
         {
             StringBuilder sb = new StringBuilder();
+            bool restartService = false;
             try
             {
                 if (Win32ServiceInstaller.ServiceIsInstalled(ServiceData.ServiceName))
                 {
 
                     // The service is stopped before the token is rewritten. It is started again
-                    // below only if the token is stored.
+                    // below if the token is stored, and after the catch otherwise.
                     Win32ServiceInstaller.StopService(ServiceData.ServiceName);
+                    restartService = true;
 
 
                 }
@@ -438,6 +440,14 @@ namespace AgentInstaller.Utils.Installer
                     {
                         sb.Append("Agent authentication failed\n");
                     }
+                    else if (authToken.Contains("ALREADY_AVAILABLE"))
+                    {
+                        sb.Append("Agent already available in the server with a different user name.\n");
+                    }
+                    else if (authToken.Contains("invalid user or installkey"))
+                    {
+                        sb.Append("Invalid user or Invalid installation key\n");
+                    }
                     else if (authToken.Contains("Invalid_Org_AgentKey"))
                     {
                         sb.Append("Invalid Organization Agent Key\n.");
@@ -449,6 +459,7 @@ namespace AgentInstaller.Utils.Installer
                         sb = authtokenStatus.Value;
                         if (authtokenStatus.Key)
                         {
+                            restartService = false;
 
                             string installationPath = InstallationData.InstallationPath;
 
@@ -493,6 +504,17 @@ namespace AgentInstaller.Utils.Installer
                 LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("Exception occured during the reinstall : {0}.", e.Message));
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, String.Format("StackTrace : {0}.", e.StackTrace));
                 sb.Append("Reinstallation of the agent failed");
+            }
+            if (restartService)
+            {
+                try
+                {
+                    Win32ServiceInstaller.StartService(ServiceData.ServiceName);
+                }
+                catch (Exception e3)
+                {
+                    sb.Append(e3.Message);
+                }
             }
             return sb.ToString();
         }
