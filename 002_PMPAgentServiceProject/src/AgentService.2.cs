@@ -181,6 +181,7 @@ namespace PMPAgentServiceProject
                 {
                     LogUtil.Log(LogUtil.LOGLEVELINFO, "Exited while fetching authtoken.");
                     OnStop();
+                    throw new InvalidOperationException("Exited while fetching authtoken.");
                 }
 
                 else
@@ -237,6 +238,7 @@ namespace PMPAgentServiceProject
                             LogUtil.Log(LogUtil.LOGLEVELINFO,
                                     "Agent Authentication failed.");
                             OnStop();
+                            throw new InvalidOperationException("Agent Authentication failed.");
                         }
                     }
                     else
@@ -244,11 +246,13 @@ namespace PMPAgentServiceProject
                         LogUtil.Log(LogUtil.LOGLEVELINFO,
                                 "Exited while checking authtoken for null.");
                         OnStop();
+                        throw new InvalidOperationException("Exited while checking authtoken for null.");
                     }
                 }
-                // Reached after every branch above that does not throw, including the ones that
-                // called OnStop.
+                // Reached only when the agent authenticated; the branches above that call OnStop
+                // throw, so the start fails.
                 timer.Elapsed += new System.Timers.ElapsedEventHandler(this.OnElapsedTime);
+                timer.AutoReset = false;
 
                 // Default 1 minute interval if the value is null in the conf file.
                 double freq = 60000;
@@ -267,10 +271,10 @@ namespace PMPAgentServiceProject
                     }
                 }
                 // Timer.Interval throws ArgumentException for zero or negative values, so "0" in
-                // the conf ends in the outer catch and the timer is never enabled.
+                // the conf ends in the outer catch, and the start fails.
                 timer.Interval = freq;
-                // Timer.AutoReset defaults to true, so Elapsed keeps firing every freq ms from
-                // here on.
+                // With AutoReset off, Elapsed fires once freq ms from here, and each tick arms the
+                // timer again as it ends.
                 timer.Enabled = true;
 
             }
@@ -279,6 +283,8 @@ namespace PMPAgentServiceProject
 
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Service crashed - " + ex);
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, "Service crashed - " + ex.StackTrace);
+                // The start fails rather than leave a running service that never polls.
+                throw;
             }
         }
 
@@ -299,7 +305,7 @@ namespace PMPAgentServiceProject
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, "Fetchjob started at " + DateTime.Now);
 
                 var response = ServerUtilsWithJSONResponse.FetchJobs(authtoken, agentId);
-                // Returning early leaves the timer running with its current interval, so the next
+                // Returning early arms the timer again with its current interval, so the next
                 // poll comes one interval later.
                 if (!response.IsSuccess)
                 {
@@ -355,6 +361,12 @@ namespace PMPAgentServiceProject
             {
                LogUtil.Log(LogUtil.LOGLEVELINFO, "Error occured in agent Service");
                LogUtil.Log(LogUtil.LOGLEVELDEBUG, "Service crashed - " + ex.StackTrace);
+            }
+            finally
+            {
+                // Every way out of a tick, including a failure after the timer was stopped, arms
+                // the next one.
+                timer.Enabled = true;
             }
         }
 

@@ -23,8 +23,8 @@ namespace PMPAgentServiceProject
     {
         private System.ComponentModel.IContainer components;
         /// <summary>
-        /// Elapsed is wired up only in OnStart. OnElapsedTime stops the timer while a fetch runs
-        /// and re-arms it with the next interval, so ticks do not overlap.
+        /// Elapsed is wired up only in OnStart. The timer fires once each time it is armed, and
+        /// OnElapsedTime re-arms it when it ends, whatever happened, so ticks do not overlap.
         /// </summary>
         System.Timers.Timer timer = new System.Timers.Timer();
         private string authtoken;
@@ -255,6 +255,7 @@ namespace PMPAgentServiceProject
                 {
                     LogUtil.Log(LogUtil.LOGLEVELINFO, "Exited while fetching authtoken.");
                     OnStop();
+                    throw new InvalidOperationException("Exited while fetching authtoken.");
                 }
                 else
                 {
@@ -296,16 +297,19 @@ namespace PMPAgentServiceProject
                         {
                             LogUtil.Log(LogUtil.LOGLEVELINFO, "Agent Authentication failed.");
                             OnStop();
+                            throw new InvalidOperationException("Agent Authentication failed.");
                         }
                     }
                     else
                     {
                         LogUtil.Log(LogUtil.LOGLEVELINFO, "Exited while checking authtoken for null.");
                         OnStop();
+                        throw new InvalidOperationException("Exited while checking authtoken for null.");
                     }
                 }
 
                 timer.Elapsed += new ElapsedEventHandler(OnElapsedTime);
+                timer.AutoReset = false;
                 // The default is 60000 ms. ScheduleInterval is in seconds, so "30" gives 30000. An
                 // unparsable value keeps the default.
                 double scheduleInterval = 60000;
@@ -321,20 +325,23 @@ namespace PMPAgentServiceProject
                     }
                 }
                 timer.Interval = scheduleInterval;
-                // System.Timers.Timer resets automatically by default, so Elapsed keeps firing on
-                // pool threads until it is stopped.
+                // With AutoReset off, Elapsed fires once on a pool thread, and each tick arms the
+                // timer again as it ends.
                 timer.Enabled = true;
             }
             catch (Exception e)
             {
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Service crashed - " + e);
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, "Service crashed - " + e.StackTrace);
+                // A start that cannot go on fails, so the service does not run without a timer or
+                // poll with a missing or refused token.
+                throw;
             }
         }
 
         /// <summary>
-        /// This only logs. The startup paths call it directly on failure, which stops neither the
-        /// service nor the timer.
+        /// This only logs. A failing OnStart calls it and then throws, so the start fails and no
+        /// timer runs.
         /// </summary>
         protected override void OnStop()
         {
@@ -349,7 +356,7 @@ namespace PMPAgentServiceProject
                 string error;
 
                 // The signature is re-checked on every tick. On failure the tick is skipped, and
-                // the timer keeps running at its current interval.
+                // the timer is armed again at its current interval.
                 if (!SecurityUtils.VerifyServiceAgentFileSignature(out error))
                 {
                     LogUtil.Log(LogUtil.LOGLEVELINFO, "Fetchjob failed while validating signature");
@@ -428,6 +435,12 @@ namespace PMPAgentServiceProject
             {
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Error occured in agent Service");
                 LogUtil.Log(LogUtil.LOGLEVELDEBUG, "Service crashed - " + er.StackTrace);
+            }
+            finally
+            {
+                // Every way out of a tick, including a failure after the timer was stopped, arms
+                // the next one.
+                timer.Enabled = true;
             }
         }
 

@@ -50,7 +50,7 @@ namespace AgentTests
                 }
                 finally
                 {
-                    service.Kill();
+                    if (!service.HasExited) service.Kill();
                 }
             }
             return File.Exists(log) ? File.ReadAllText(log) : "";
@@ -60,11 +60,12 @@ namespace AgentTests
         public void ServiceStartsUnderMonoServiceAuthenticatesAndTicks()
         {
             Stub.RegisterAgent();
-            string log = RunService("Fetchjob failed while validating signature");
+            string log = RunService("Fetchjob failed while validating signature", () => Thread.Sleep(1500));
             Assert.Contains("Authtoken fetched successfully from registry.", log);
             Assert.Contains("Agent Authenticated.", log);
-            // The unsigned build fails the signature check, so each tick stops there.
-            Assert.Contains("Fetchjob failed while validating signature", log);
+            // The unsigned build fails the signature check, so each tick stops there, and the
+            // next tick still comes.
+            Assert.True(log.Split(new[] { "Fetchjob failed while validating signature" }, StringSplitOptions.None).Length > 2);
         }
 
         [Fact]
@@ -72,9 +73,11 @@ namespace AgentTests
         {
             Stub.RegisterAgent();
             RegistryUtils.updateValueInRegistry("AUTHTOKEN", "not-the-issued-token");
-            string log = RunService("Agent Authentication failed.");
+            string log = RunService("Agent Authentication failed.", () => Thread.Sleep(1500));
             Assert.Contains("Agent Authentication failed.", log);
             Assert.DoesNotContain("Agent Authenticated.", log);
+            // The start fails, so no tick polls with the refused token.
+            Assert.DoesNotContain("Fetchjob", log);
         }
 
         [Fact]
