@@ -150,13 +150,14 @@ namespace PmpSdk
                             // request are dropped.
                             if (method != HttpRequestMethod.Get)
                             {
-                                // Encoding.Default is the system ANSI code page on .NET Framework.
-                                // Non-ASCII values depend on that machine setting.
+                                // Encoding.Default is the system ANSI code page on .NET Framework;
+                                // the form-encoded string is ASCII, which every code page keeps.
                                 byte[] bytes = System.Text.Encoding.Default.GetBytes(encodedPostParamString);
                                 urlConn.ContentLength = bytes.Length;
-                                Stream writer = urlConn.GetRequestStream();
-                                writer.Write(bytes, 0, bytes.Length);
-                                writer.Close();
+                                using (Stream writer = urlConn.GetRequestStream())
+                                {
+                                    writer.Write(bytes, 0, bytes.Length);
+                                }
                             }
                         }
                     }
@@ -169,7 +170,7 @@ namespace PmpSdk
 
                 //Response Handlers
 
-                if (methodURI.Contains("pki"))
+                if (new Uri(methodURI).AbsolutePath.Contains("pki"))
                 {
                     return ResponseHandler.BuildResponseFromJobject(responseStr, false);
                 }
@@ -181,8 +182,8 @@ namespace PmpSdk
             }
             catch (WebException ex)
             {
-                // The server's error body is read into data here, but both branches below throw
-                // the same fixed message. The status code and body never leave this method.
+                // The server's status code and error body are read into data, which both branches
+                // below throw as the message.
                 if (ex.Response != null)
                 {
                     string errorData = "";
@@ -202,11 +203,11 @@ namespace PmpSdk
 
                     if (ex.Message.Contains("400"))
                     {
-                        throw new SDKConnectionException("The remote server is not responding.");
+                        throw new SDKConnectionException(data.ToString().Trim());
                     }
                     else
                     {
-                        throw new SDKConnectionException("The remote server is not responding.");
+                        throw new SDKConnectionException(data.ToString().Trim());
                     }
                 }
                 else

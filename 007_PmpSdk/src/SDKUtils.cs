@@ -122,11 +122,11 @@ namespace PmpSdk
                     {
                         isFirstTime = false;
                     }
-                    // Despite the method name, keys and values are written without encoding, so
-                    // this produces the same output as GetParamStringFromDictionary.
-                    postParamString.Append(param.Key);
+                    // Keys and values are form-encoded, so "&", "=", spaces and non-ASCII text
+                    // reach the server as they were given.
+                    postParamString.Append(System.Net.WebUtility.UrlEncode(param.Key));
                     postParamString.Append("=");
-                    postParamString.Append(param.Value);
+                    postParamString.Append(System.Net.WebUtility.UrlEncode(param.Value));
 
                 }
                 return postParamString.ToString();

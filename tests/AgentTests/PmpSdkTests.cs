@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
 using PmpSdk;
 using PmpSdk.Enumerators;
 using PmpSdk.Execeptions;
@@ -32,7 +34,11 @@ namespace AgentTests
         [Fact]
         public void RestCallReadsSuccessAndFailureReplies()
         {
-            string key = Stub.NewInstallKey();
+            // A key holding "pki" in the query, and form values with reserved characters.
+            string key = "pki-" + Guid.NewGuid().ToString("N"), formKey = "key & more=1+ü " + Guid.NewGuid().ToString("N");
+            Stub.Call("/stub/installkeys", HttpRequestMethod.Post, new Dictionary<string, string> { { "INSTALLKEY", key } });
+            Stub.Call("/stub/installkeys", HttpRequestMethod.Post, new Dictionary<string, string> { { "INSTALLKEY", formKey } });
+            Assert.Contains(formKey, Stub.State["installkeys"].Values<string>());
             PMPResponse ok = Stub.Call("/api/agent/policy", HttpRequestMethod.Get, new Dictionary<string, string> { { "INSTALLKEY", key } });
             Assert.True(ok.IsSuccess);
             Assert.Equal("Policy fetched.", ok.Message);
