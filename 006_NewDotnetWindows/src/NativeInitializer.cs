@@ -71,7 +71,7 @@ namespace NewDotnetWindows
                         GenericResponse<string>("Invalid operation category"));
                 // Takes the text after the first hyphen as the method name, e.g.
                 // "group-listAllUserGroups" gives "listAllUserGroups"; a name without a hyphen
-                // throws and returns an empty string.
+                // throws, and the catch answers with the exception's message.
                 operationName = operationName.Split('-')[1];
                 var res = nativeInvoker.DynamicMethodInvoker(operationName, param.ToArray());
                 finalResult = JsonConvert.SerializeObject(new
@@ -80,6 +80,7 @@ namespace NewDotnetWindows
             catch (Exception e)
             {
                 Logger.log(Logger.ADNativeLog, string.Format("Exception at dataInitialise: {0}.\n Exception: {1}", e.Message, e.StackTrace));
+                finalResult = JsonConvert.SerializeObject(new GenericResponse<string>(e.Message));
             }
             return finalResult;
         }

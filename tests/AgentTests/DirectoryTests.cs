@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using NewDotnetWindows;
+using NewDotnetWindows.OperationHandler;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -29,12 +30,12 @@ namespace AgentTests
             }
         }
 
-        static JArray GroupCall(string operation, string dnsName, string account, string guid)
+        static JArray GroupCall(string operation, string dnsName, string account, string guid, string password = "Adm1n-Pass!")
         {
             var request = new JObject
             {
                 { "operationName", "group-" + operation },
-                { "data", new JObject { { "dnsName", dnsName }, { "userName", "Administrator@example.test" }, { "password", "Adm1n-Pass!" }, { "accountName", account }, { "groupGUID", guid } } }
+                { "data", new JObject { { "dnsName", dnsName }, { "userName", "Administrator@example.test" }, { "password", password }, { "accountName", account }, { "groupGUID", guid } } }
             };
             return (JArray)JObject.Parse(PAMConnector.connector(request.ToString()))["data"]["data"];
         }
@@ -67,6 +68,11 @@ namespace AgentTests
             Assert.Equal(guid, (string)added[0]["groupGUID"]);
             Assert.Equal("FAILED", (string)added[0]["status"]);
             Assert.DoesNotContain("bob", Samba("group listmembers Auditors"));
+
+            // A refused bind is answered as a failure, not as an empty list.
+            Assert.Equal("FAILED", (string)GroupCall("addUserToGroups", "LDAP://127.0.0.1/DC=example,DC=test", "bob", guid, "wrong")[0]["status"]);
+            var ous = (JObject)new OrgUnitOperation().getAllOUInDomain("LDAP://127.0.0.1/DC=example,DC=test", "Administrator@example.test", "wrong", "(objectClass=organizationalUnit)");
+            Assert.Equal("FAILED", (string)ous["status"]);
         }
     }
 }

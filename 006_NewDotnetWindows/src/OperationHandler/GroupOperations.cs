@@ -65,7 +65,8 @@ namespace NewDotnetWindows.OperationHandler
 
         /// <summary>
         /// Runs a caller-supplied filter and returns groups sorted by name as a JSON string under
-        /// "groups"; on no match or error it returns an empty object.
+        /// "groups"; on no match it returns an empty object, on error its message with status
+        /// FAILED.
         /// </summary>
         public object listAllUserGroups(string dnsName, string userPrincipalName, string userPrincipalPassword, string criteria)
         {
@@ -118,6 +119,8 @@ namespace NewDotnetWindows.OperationHandler
             }
             catch (Exception e) {
                 Logger.log(Logger.ADNativeLog, string.Format("Exception in listAllUserGroups - {0}.\n Exception: {1} ", e.Message, e));
+                dynamicObj["message"] = e.Message;
+                dynamicObj["status"] = "FAILED";
             }
             return dynamicObj;
         }
@@ -144,6 +147,7 @@ namespace NewDotnetWindows.OperationHandler
                             groupEntry = child;
                             break;
                         }
+                        child.Dispose();
                     }
                 }
                 if (groupEntry != null)
@@ -229,6 +233,8 @@ namespace NewDotnetWindows.OperationHandler
             }
             catch (Exception e) {
                 Logger.log(Logger.ADNativeLog, String.Format("Exception in getGUIDofDomainGroup - {0}\n Exception: {1}", e.Message,e.StackTrace));
+                dynamicObj["message"] = e.Message;
+                dynamicObj["status"] = "FAILED";
             }
             return dynamicObj;
         }
@@ -304,6 +310,7 @@ namespace NewDotnetWindows.OperationHandler
             catch (Exception e)
             {
                 Logger.log(Logger.ADNativeLog, string.Format("Exception in addUserToGroups - {0}.\n Exception: {1}", e.Message, e));
+                objList.Add(new JObject { { "message", e.Message }, { "status", "FAILED" } });
             }
             // Wrapped once here and again by the caller, so the payload nests two GenericResponse
             // levels.
@@ -373,6 +380,7 @@ namespace NewDotnetWindows.OperationHandler
             catch (Exception e)
             {
                 Logger.log(Logger.ADNativeLog, string.Format("Exception in removeUserFromGroups - {0}\n Exception: {1}", e.Message, e));
+                objList.Add(new JObject { { "message", e.Message }, { "status", "FAILED" } });
             }
             return new GenericResponse<List<JObject>>(objList);
         }

@@ -14,7 +14,7 @@ namespace NewDotnetWindows.OperationHandler
 
         /// <summary>
         /// Returns OUs matching a caller filter as a JSON string under "OU"; no match gives an
-        /// empty object.
+        /// empty object, and a failure gives its message with status FAILED.
         /// </summary>
         public object getAllOUInDomain(string domainName, string userPrincipalName , string userPrincipalPassword, string criteria)
         {
@@ -36,8 +36,8 @@ namespace NewDotnetWindows.OperationHandler
                             {
                                 foreach (DirectoryServices.SearchResult result in results)
                                 {
-                                    // A result missing any of the three attributes throws and
-                                    // drops the whole list.
+                                    // A result missing any of the three attributes throws, and
+                                    // the whole call is reported FAILED.
                                     var ou = new Model.OU()
                                     {
                                         name = result.Properties["name"][0].ToString(),
@@ -55,6 +55,8 @@ namespace NewDotnetWindows.OperationHandler
             catch(Exception e)
             {
                 Logger.log(Logger.ADNativeLog, e.Message + "\n" + e);
+                dynamicObj["message"] = e.Message;
+                dynamicObj["status"] = "FAILED";
             }
             return dynamicObj;
         }

@@ -37,22 +37,29 @@ namespace NewDotnetWindows.OperationHandler
                             {
                                 DirectoryServices.PropertyValueCollection members = groupEntry.
                                     Properties["member"];
-                                // A foreign or deleted member that cannot be bound throws and
-                                // aborts the whole listing.
+                                // A foreign or deleted member that cannot be bound is logged and
+                                // left out; the rest are still listed.
                                 foreach (string memberDN in members)
                                 {
-                                    using (DirectoryServices.DirectoryEntry memberEntry = new DirectoryServices.DirectoryEntry(dnsName + "/" + memberDN,
-                                        userPrincipalUserName, userPrincipalPassword))
+                                    try
                                     {
-                                        var user = new User()
+                                        using (DirectoryServices.DirectoryEntry memberEntry = new DirectoryServices.DirectoryEntry(dnsName + "/" + memberDN,
+                                            userPrincipalUserName, userPrincipalPassword))
                                         {
-                                            name = memberEntry.Properties["name"][0].ToString(),
-                                            distinguishedName = memberEntry.
-                                            Properties["distinguishedname"][0].ToString(),
-                                            guid = new Guid((byte[])memberEntry.
-                                            Properties["objectGUID"][0]).ToString()
-                                        };
-                                        userList.Add(user);
+                                            var user = new User()
+                                            {
+                                                name = memberEntry.Properties["name"][0].ToString(),
+                                                distinguishedName = memberEntry.
+                                                Properties["distinguishedname"][0].ToString(),
+                                                guid = new Guid((byte[])memberEntry.
+                                                Properties["objectGUID"][0]).ToString()
+                                            };
+                                            userList.Add(user);
+                                        }
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        Logger.log(Logger.ADNativeLog, memberDN + ": " + e.Message + " " + e);
                                     }
                                 }
                             }
@@ -71,6 +78,8 @@ namespace NewDotnetWindows.OperationHandler
             catch (Exception e)
             {
                 Logger.log(Logger.ADNativeLog, e.Message + " " + e);
+                dynamicObj["message"] = e.Message;
+                dynamicObj["status"] = "FAILED";
             }
             return dynamicObj;
         }
