@@ -22,6 +22,9 @@ namespace ElevateUserTray
     public partial class MainWindow : System.Windows.Window
     {
         private System.Windows.Forms.NotifyIcon _trayIcon;
+        // When Deactivated last hid the window; a tray click that follows at once is the one that
+        // took the focus away, and it closes the window rather than opening it again.
+        private DateTime hiddenOnDeactivate = DateTime.MinValue;
 
         public MainWindow()
         {
@@ -33,7 +36,7 @@ namespace ElevateUserTray
         {
             PositionWindowBottomRight();
             //Hide window if there is and click outside
-            this.Deactivated += (s, e) => this.Hide();
+            this.Deactivated += (s, e) => { this.Hide(); hiddenOnDeactivate = DateTime.Now; };
            
 
             //Set tray icon which is stored in installation dir
@@ -96,6 +99,10 @@ namespace ElevateUserTray
             if (this.IsVisible)
             {
                 this.Hide();
+            }
+            else if ((DateTime.Now - hiddenOnDeactivate).TotalMilliseconds < 500)
+            {
+                // Deactivated has just closed the window for this click.
             }
             else {
                 // The conf is reread every time the window opens, and a missing file ends the
