@@ -170,7 +170,7 @@ namespace PmpSdk
 
                 //Response Handlers
 
-                if (new Uri(methodURI).AbsolutePath.Contains("pki"))
+                if (urlConn.RequestUri.AbsolutePath.Contains("pki"))
                 {
                     return ResponseHandler.BuildResponseFromJobject(responseStr, false);
                 }
