@@ -47,22 +47,22 @@ namespace AgentInstaller.TabControls
         /// </summary>
         internal void SetConfValues()
         {
-            AgentTypeTextBox.Text = ApplicationData.AgentDetails.AgentType;
+            AgentTypeTextBlock.Text = ApplicationData.AgentDetails.AgentType;
             ServerNameTextBox.Text = ApplicationData.AgentDetails.ServerName;
             PortTextBox.Text = ApplicationData.AgentDetails.ServerPort;
             JobScheduleIntervalTextBox.Text = ApplicationData.AgentDetails.ScheduleInterval;
-            AccountScheduleIntervalTextBlock.Text = ApplicationData.AgentDetails.UserAddScheduleInterval;
-            UsernameTextBlock.Text = ApplicationData.AgentDetails.UserName;
+            AccountScheduleIntervalTextBox.Text = ApplicationData.AgentDetails.UserAddScheduleInterval;
+            UsernameTextBox.Text = ApplicationData.AgentDetails.UserName;
             // Only the exact string "WindowsDomain" selects the second entry; anything else leaves
             // the XAML default, plain Windows.
             if ("WindowsDomain".Equals(ApplicationData.AgentDetails.OSType))
             {
-                OStypeTextBlock.SelectedIndex = 1;
+                OSTypeComboBox.SelectedIndex = 1;
             }
-            OrgAgentKeyTextBlock.Password = ApplicationData.AgentDetails.OrgAgentKey;
+            OrgAgentKeyPasswordBox.Password = ApplicationData.AgentDetails.OrgAgentKey;
             VersionTextBlock.Text = ApplicationData.AgentDetails.Version;
             IncludeDisabledAccountCheckBox.IsChecked = ApplicationData.AgentDetails.FetchDisabledAccount;
-            AccountRegixPatternText.Text = ApplicationData.AgentDetails.AccountFilter;
+            AccountRegexPatternText.Text = ApplicationData.AgentDetails.AccountFilter;
             ListenerTimeoutTextBox.Text = ApplicationData.AgentDetails.ListenerTimeout;
 
             // Only a lowercase "yes" counts as trusted; null, empty or any other value selects
@@ -119,7 +119,7 @@ namespace AgentInstaller.TabControls
                 {
                    int  jobScheduleInterval = int.Parse(JobScheduleIntervalTextBox.Text);
 
-                    if(JobScheduleCheckBox.SelectedIndex == 1)
+                    if(JobScheduleUnitComboBox.SelectedIndex == 1)
                     {
                         jobScheduleInterval *= 60;
                     }
@@ -136,28 +136,28 @@ namespace AgentInstaller.TabControls
                
             }
         }
-        private void AccountScheduleIntervalTextBlock_TextChanged(object sender, TextChangedEventArgs e)
+        private void AccountScheduleIntervalTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             try
             {
-                if (!String.IsNullOrEmpty(AccountScheduleIntervalTextBlock.Text.Trim()))
+                if (!String.IsNullOrEmpty(AccountScheduleIntervalTextBox.Text.Trim()))
                 {
                     // Parsing and reformatting normalises the value, for example " 07" is stored
                     // as "7". This interval is stored as typed and is not converted by a unit
                     // selector.
-                    ApplicationData.AgentDetails.UserAddScheduleInterval = int.Parse(AccountScheduleIntervalTextBlock.Text).ToString();
+                    ApplicationData.AgentDetails.UserAddScheduleInterval = int.Parse(AccountScheduleIntervalTextBox.Text).ToString();
                 }
                 
             }
             catch
             {
-                if (!"".Equals(AccountScheduleIntervalTextBlock.Text))
+                if (!"".Equals(AccountScheduleIntervalTextBox.Text))
                 MessageBox.Show("User Schedule Time should not contain characters");
             }
         }
-        private void UsernameTextBlock_TextChanged(object sender, TextChangedEventArgs e)
+        private void UsernameTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-               ApplicationData.AgentDetails.UserName = UsernameTextBlock.Text;
+               ApplicationData.AgentDetails.UserName = UsernameTextBox.Text;
         }
 
         private void LogLevel_Selected(object sender, RoutedEventArgs e)
@@ -171,12 +171,12 @@ namespace AgentInstaller.TabControls
             if (LogLevel.SelectedItem == this.DEBUG)
             {
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Agent Log Level Changed to DEBUG.");
-                ApplicationData.AgentDetails.AgentLogLevel = 2;
+                ApplicationData.AgentDetails.AgentLogLevel = LogUtil.LOGLEVELDEBUG;
             }
             else
             {
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Agent Log Level Changed to INFO.");
-                ApplicationData.AgentDetails.AgentLogLevel = 1;
+                ApplicationData.AgentDetails.AgentLogLevel = LogUtil.LOGLEVELINFO;
             }
         }
 
@@ -192,9 +192,9 @@ namespace AgentInstaller.TabControls
             }
         }
 
-        private void AccountRegixPatternText_TextChanged(object sender, TextChangedEventArgs e)
+        private void AccountRegexPatternText_TextChanged(object sender, TextChangedEventArgs e)
         {
-            ApplicationData.AgentDetails.AccountFilter = AccountRegixPatternText.Text;
+            ApplicationData.AgentDetails.AccountFilter = AccountRegexPatternText.Text;
             
         }
 
@@ -202,12 +202,12 @@ namespace AgentInstaller.TabControls
         /// A Windows Domain agent is always a device agent, so the usage type is reset to Device
         /// and locked. Switching back to Windows also resets it to Device but unlocks it.
         /// </summary>
-        private void OStypeTextBlock_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void OSTypeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!IsInitialized)
                 return;
 
-            if (OStypeTextBlock.SelectedIndex == 1)
+            if (OSTypeComboBox.SelectedIndex == 1)
             {
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "OS type changed to Windows Domain.");
                 ApplicationData.AgentDetails.OSType = "WindowsDomain";
@@ -229,7 +229,7 @@ namespace AgentInstaller.TabControls
         /// on switching to Minutes, and 300 becomes 5 on switching back to Seconds. Integer
         /// division drops any remainder.
         /// </summary>
-        private void JobScheduleCheckBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void JobScheduleUnitComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!IsInitialized)
                 return;
@@ -238,11 +238,11 @@ namespace AgentInstaller.TabControls
             // selection is cleared.
             int seconds = 60;
 
-            if (JobScheduleCheckBox.SelectedIndex == 1)
+            if (JobScheduleUnitComboBox.SelectedIndex == 1)
             {
                 seconds = int.Parse(ApplicationData.AgentDetails.ScheduleInterval) * 60;
             }
-            else if(JobScheduleCheckBox.SelectedIndex == 0)
+            else if(JobScheduleUnitComboBox.SelectedIndex == 0)
             {
                 seconds = int.Parse(ApplicationData.AgentDetails.ScheduleInterval) / 60;
             }
@@ -277,17 +277,17 @@ namespace AgentInstaller.TabControls
             }
         }
 
-        private void AccountScheduleIntervalTextBlock_LostFocus(object sender, RoutedEventArgs e)
+        private void AccountScheduleIntervalTextBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(AccountScheduleIntervalTextBlock.Text))
+            if (string.IsNullOrWhiteSpace(AccountScheduleIntervalTextBox.Text))
             {
                 MessageBox.Show("Enter valid account schedule interval");
             }
         }
 
-        private void UsernameTextBlock_LostFocus(object sender, RoutedEventArgs e)
+        private void UsernameTextBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(UsernameTextBlock.Text))
+            if (string.IsNullOrWhiteSpace(UsernameTextBox.Text))
             {
                 MessageBox.Show("Enter valid username");
             }
@@ -297,15 +297,15 @@ namespace AgentInstaller.TabControls
         /// Unlike the text boxes, the key is stored only when focus leaves and the box is not
         /// blank, so an empty key never replaces a stored one.
         /// </summary>
-        private void OrgAgentKeyTextBlock_LostFocus(object sender, RoutedEventArgs e)
+        private void OrgAgentKeyPasswordBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(OrgAgentKeyTextBlock.Password))
+            if (string.IsNullOrWhiteSpace(OrgAgentKeyPasswordBox.Password))
             {
                 MessageBox.Show("Enter valid orgagentkey");
             }
             else
             {
-                ApplicationData.AgentDetails.OrgAgentKey = OrgAgentKeyTextBlock.Password;
+                ApplicationData.AgentDetails.OrgAgentKey = OrgAgentKeyPasswordBox.Password;
             }
         }
 

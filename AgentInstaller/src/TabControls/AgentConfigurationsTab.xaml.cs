@@ -42,26 +42,26 @@ namespace AgentInstaller.TabControls
         /// </summary>
         internal void SetConfValues()
         {
-            AgentTypeTextBox.Text = ApplicationData.AgentDetails.AgentType;
+            AgentTypeTextBlock.Text = ApplicationData.AgentDetails.AgentType;
             ServerNameTextBox.Text = ApplicationData.AgentDetails.ServerName;
             PortTextBox.Text = ApplicationData.AgentDetails.ServerPort;
             JobScheduleIntervalTextBox.Text = ApplicationData.AgentDetails.ScheduleInterval;
-            AccountScheduleIntervalTextBlock.Text = ApplicationData.AgentDetails.UserAddScheduleInterval;
-            UsernameTextBlock.Text = ApplicationData.AgentDetails.UserName;
+            AccountScheduleIntervalTextBox.Text = ApplicationData.AgentDetails.UserAddScheduleInterval;
+            UsernameTextBox.Text = ApplicationData.AgentDetails.UserName;
             // Exact, case-sensitive match; any other value leaves "Windows" selected and OSType is
-            // not rewritten. Index 1 runs OStypeTextBlock_SelectionChanged, which resets UsageType
+            // not rewritten. Index 1 runs OSTypeComboBox_SelectionChanged, which resets UsageType
             // to 0 and disables it, so the usage-type block below runs after it and has the last
             // word.
             if ("WindowsDomain".Equals(ApplicationData.AgentDetails.OSType))
             {
-                OStypeTextBlock.SelectedIndex = 1;
+                OSTypeComboBox.SelectedIndex = 1;
             }
             // The PasswordBox has no change handler; the key is written back only from
-            // OrgAgentKeyTextBlock_LostFocus, and only when non-blank.
-            OrgAgentKeyTextBlock.Password = ApplicationData.AgentDetails.OrgAgentKey;
+            // OrgAgentKeyPasswordBox_LostFocus, and only when non-blank.
+            OrgAgentKeyPasswordBox.Password = ApplicationData.AgentDetails.OrgAgentKey;
             VersionTextBlock.Text = ApplicationData.AgentDetails.Version;
             IncludeDisabledAccountCheckBox.IsChecked = ApplicationData.AgentDetails.FetchDisabledAccount;
-            AccountRegixPatternText.Text = ApplicationData.AgentDetails.AccountFilter;
+            AccountRegexPatternText.Text = ApplicationData.AgentDetails.AccountFilter;
             ListenerTimeoutTextBox.Text = ApplicationData.AgentDetails.ListenerTimeout;
             // The XAML already selects 0, so only the "no" branch raises
             // TrustedCertificate_SelectionChanged. Any value other than exactly "yes", null
@@ -112,7 +112,7 @@ namespace AgentInstaller.TabControls
                 if (!String.IsNullOrEmpty(JobScheduleIntervalTextBox.Text))
                 {
                     int JobTime = int.Parse(JobScheduleIntervalTextBox.Text);
-                    if (this.JobScheduleCheckBox.SelectedIndex == 1)
+                    if (this.JobScheduleUnitComboBox.SelectedIndex == 1)
                     {
                         JobTime = JobTime * 60;
                     }
@@ -132,33 +132,33 @@ namespace AgentInstaller.TabControls
         /// int.Parse accepts the surrounding whitespace the Trim check ignores, so " 15 " is stored
         /// as "15". Whitespace-only text is skipped and keeps the old value.
         /// </summary>
-        private void AccountScheduleIntervalTextBlock_TextChanged(object sender, TextChangedEventArgs e)
+        private void AccountScheduleIntervalTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             try
             {
-                if (!String.IsNullOrEmpty(AccountScheduleIntervalTextBlock.Text.Trim()))
+                if (!String.IsNullOrEmpty(AccountScheduleIntervalTextBox.Text.Trim()))
                 {
-                    ApplicationData.AgentDetails.UserAddScheduleInterval = int.Parse(AccountScheduleIntervalTextBlock.Text).ToString();
+                    ApplicationData.AgentDetails.UserAddScheduleInterval = int.Parse(AccountScheduleIntervalTextBox.Text).ToString();
                 }
             }
             catch
             {
-                if (!"".Equals(AccountScheduleIntervalTextBlock.Text))
+                if (!"".Equals(AccountScheduleIntervalTextBox.Text))
                 {
                     MessageBox.Show("User Schedule Time should not contain characters");
                 }
             }
         }
-        private void UsernameTextBlock_TextChanged(object sender, TextChangedEventArgs e)
+        private void UsernameTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            ApplicationData.AgentDetails.UserName = UsernameTextBlock.Text;
+            ApplicationData.AgentDetails.UserName = UsernameTextBox.Text;
 
         }
 
         /// <summary>
         /// The IsInitialized guard skips SelectionChanged raised while InitializeComponent applies
-        /// SelectedIndex="0", before every named element has been assigned. DEBUG maps to 2,
-        /// anything else to 1.
+        /// SelectedIndex="0", before every named element has been assigned. DEBUG maps to
+        /// LOGLEVELDEBUG, anything else to LOGLEVELINFO.
         /// </summary>
         private void LogLevel_Selected(object sender, RoutedEventArgs e)
         {
@@ -167,12 +167,12 @@ namespace AgentInstaller.TabControls
                 if (this.LogLevel.SelectedItem == this.DEBUG)
                 {
                     LogUtil.Log(LogUtil.LOGLEVELINFO, "Agent Log Level Changed to DEBUG.");
-                    ApplicationData.AgentDetails.AgentLogLevel = 2;
+                    ApplicationData.AgentDetails.AgentLogLevel = LogUtil.LOGLEVELDEBUG;
                 }
                 else
                 {
                     LogUtil.Log(LogUtil.LOGLEVELINFO, "Agent Log Level Changed to INFO.");
-                    ApplicationData.AgentDetails.AgentLogLevel = 1;
+                    ApplicationData.AgentDetails.AgentLogLevel = LogUtil.LOGLEVELINFO;
                 }
             }
         }
@@ -187,20 +187,20 @@ namespace AgentInstaller.TabControls
                 ApplicationData.AgentDetails.FetchDisabledAccount = (bool)IncludeDisabledAccountCheckBox.IsChecked;
             }
         }
-        private void AccountRegixPatternText_TextChanged(object sender, TextChangedEventArgs e)
+        private void AccountRegexPatternText_TextChanged(object sender, TextChangedEventArgs e)
         {
-            ApplicationData.AgentDetails.AccountFilter = AccountRegixPatternText.Text;
+            ApplicationData.AgentDetails.AccountFilter = AccountRegexPatternText.Text;
         }
         /// <summary>
         /// WindowsDomain forces Device usage and locks the usage combo; Windows also resets to
         /// Device but unlocks it. Moving UsageType from 1 to 0 here runs the DEVICE branch of
         /// UsageType_SelectionChanged.
         /// </summary>
-        private void OStypeTextBlock_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void OSTypeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (this.IsInitialized)
             {
-                if (OStypeTextBlock.SelectedIndex == 1)
+                if (OSTypeComboBox.SelectedIndex == 1)
                 {
                     LogUtil.Log(LogUtil.LOGLEVELINFO, "OS type changed to Windows Domain.");
                     ApplicationData.AgentDetails.OSType = "WindowsDomain";
@@ -223,16 +223,16 @@ namespace AgentInstaller.TabControls
         /// ScheduleInterval must parse as an integer here or int.Parse throws. The initial 60 is
         /// kept only when no unit is selected.
         /// </summary>
-        private void JobScheduleCheckBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void JobScheduleUnitComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (this.IsInitialized)
             {
                 int Time = 60;
-                if (this.JobScheduleCheckBox.SelectedIndex == 1)
+                if (this.JobScheduleUnitComboBox.SelectedIndex == 1)
                 {
                     Time = int.Parse(ApplicationData.AgentDetails.ScheduleInterval) * 60;
                 }
-                else if (this.JobScheduleCheckBox.SelectedIndex == 0)
+                else if (this.JobScheduleUnitComboBox.SelectedIndex == 0)
                 {
                     Time = int.Parse(ApplicationData.AgentDetails.ScheduleInterval) / 60;
                 }
@@ -267,31 +267,31 @@ namespace AgentInstaller.TabControls
             }
         }
 
-        private void AccountScheduleIntervalTextBlock_LostFocus(object sender, RoutedEventArgs e)
+        private void AccountScheduleIntervalTextBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(AccountScheduleIntervalTextBlock.Text))
+            if (string.IsNullOrWhiteSpace(AccountScheduleIntervalTextBox.Text))
             {
                 MessageBox.Show("Enter valid account schedule interval");
             }
         }
 
-        private void UsernameTextBlock_LostFocus(object sender, RoutedEventArgs e)
+        private void UsernameTextBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(UsernameTextBlock.Text))
+            if (string.IsNullOrWhiteSpace(UsernameTextBox.Text))
             {
                 MessageBox.Show("Enter valid username");
             }
         }
 
-        private void OrgAgentKeyTextBlock_LostFocus(object sender, RoutedEventArgs e)
+        private void OrgAgentKeyPasswordBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(OrgAgentKeyTextBlock.Password))
+            if (string.IsNullOrWhiteSpace(OrgAgentKeyPasswordBox.Password))
             {
                 MessageBox.Show("Enter valid orgagentkey");
             }
             else
             {
-                ApplicationData.AgentDetails.OrgAgentKey = OrgAgentKeyTextBlock.Password;
+                ApplicationData.AgentDetails.OrgAgentKey = OrgAgentKeyPasswordBox.Password;
             }
         }
 

@@ -3,8 +3,6 @@ using AgentLibrary.utils;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;
-using System.Management;
-using System.ServiceProcess;
 
 namespace AgentInstaller.Utils
 {
@@ -12,7 +10,7 @@ namespace AgentInstaller.Utils
     {
         internal static string Install()
         {
-            bool trayAppAddedToRegistry = ElevateUserTrayInstaller.AddOrDeletePAM360ElevateUserTrayinRegistry(true);
+            bool trayAppAddedToRegistry = AddOrDeletePAM360ElevateUserTrayinRegistry(true);
             if (trayAppAddedToRegistry)
             {
                 stopAllAppAndStart();
@@ -22,20 +20,20 @@ namespace AgentInstaller.Utils
 
         internal static string Uninstall()
         {
-            bool trayAppAddedToRegistry = ElevateUserTrayInstaller.AddOrDeletePAM360ElevateUserTrayinRegistry(false);
+            bool trayAppRemovedFromRegistry = AddOrDeletePAM360ElevateUserTrayinRegistry(false);
 
-            return trayAppAddedToRegistry ? "Elevate User Tray uninstalled successfully" : "Elevate User Tray uninstall failed";
+            return trayAppRemovedFromRegistry ? "Elevate User Tray uninstalled successfully" : "Elevate User Tray uninstall failed";
         }
 
         public static bool AddOrDeletePAM360ElevateUserTrayinRegistry(bool enable)
         {
-            Microsoft.Win32.RegistryKey rk = null;
+            RegistryKey rk = null;
             try
             {
                 // The machine-wide Run key starts the tray at every user's logon. Opening it for
                 // writing needs administrator rights; any failure here falls to the catch and
                 // returns false.
-                rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+                rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
                 if (enable)
                 {
                     rk.SetValue(AppData.ElevateTray, AppData.ElevateTrayPath);
@@ -94,10 +92,10 @@ namespace AgentInstaller.Utils
             // alone.
             try
             {
-                Process[] pName = Process.GetProcessesByName(AppData.ElevateTray);
-                if (pName != null && pName.Length != 0)
+                Process[] instances = Process.GetProcessesByName(AppData.ElevateTray);
+                if (instances != null && instances.Length != 0)
                 {
-                    foreach (Process process in pName)
+                    foreach (Process process in instances)
                     {
                         // As in CloseAllInstancesForAllUsers, one process that cannot be killed
                         // does not keep the tray from starting.

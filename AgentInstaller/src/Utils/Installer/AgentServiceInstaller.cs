@@ -30,8 +30,8 @@ namespace AgentInstaller.Utils.Installer
             // installer must be run from the installation directory.
             if (!File.Exists(ServiceData.ExeName))
             {
-                LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName, InstallationData.InstallationPath));
-                return String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName, InstallationData.InstallationPath);
+                LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName));
+                return String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName);
             }
             // This check runs before any server call or registry write, so an existing
             // installation's stored values are left untouched.
@@ -42,7 +42,6 @@ namespace AgentInstaller.Utils.Installer
             }
             LogUtil.Log(LogUtil.LOGLEVELINFO, "Installation Started.");
             sb.Append("Installing the Agent...\n");
-            string installkey = InstallationData.InstallationKey;
             var authToken = ServerUtils.getAuthtoken(InstallationData.InstallationRequestParameter);
             // A null or empty token falls through, and the result holds only the "Installing"
             // line.
@@ -110,8 +109,8 @@ namespace AgentInstaller.Utils.Installer
             StringBuilder sb = new StringBuilder();
             if (!File.Exists(ServiceData.ExeName))
             {
-                LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName, InstallationData.InstallationPath));
-                return String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName, InstallationData.InstallationPath);
+                LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName));
+                return String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName);
             }
             if (Win32ServiceInstaller.ServiceIsInstalled(ServiceData.ServiceName))
             {
@@ -141,30 +140,27 @@ namespace AgentInstaller.Utils.Installer
                 {
                     string getPolicyURL = (string)response.details["GETPOLICYURL"];
                     string registerDeviceURL = (string)response.details["REGISTERDEVICEURL"];
-                    string requestSecurityTokenURL = (string)response.details["REQUESTSECURITYTOKENURL"];
 
                     var policyResponse = Server.GetPolicy(installkey, getPolicyURL);
 
                     if (policyResponse.IsSuccess)
                     {
-                        string requestURL = (string)response.details["REGISTERDEVICEURL"];
-
                         LogUtil.Log(LogUtil.LOGLEVELINFO, policyResponse.Message);
                         sb.AppendLine(policyResponse.Message);
                         // The policy details are passed into RegisterDevice, so device
                         // registration depends on this reply.
                         JObject details = (JObject)policyResponse.details;
 
-                        var registerDeviceResponse = Server.RegisterDevice(installkey, requestURL, details);
+                        var registerDeviceResponse = Server.RegisterDevice(installkey, registerDeviceURL, details);
 
                         if (registerDeviceResponse.IsSuccess)
                         {
                             sb.AppendLine(registerDeviceResponse.Message);
                             LogUtil.Log(LogUtil.LOGLEVELINFO, registerDeviceResponse.Message);
-                            JObject detail_Object = (JObject)registerDeviceResponse.details;
+                            JObject agentValues = (JObject)registerDeviceResponse.details;
                             // The installation path and HOSTNAME are written whatever the Key
                             // result is. Only the service install below depends on it.
-                            var agentValuesStatus = RegistryUtils.AddAgentValuesInRegistry(sb, detail_Object);
+                            var agentValuesStatus = RegistryUtils.AddAgentValuesInRegistry(sb, agentValues);
                             RegistryUtils.SaveInstallationPathInRegistry();
                             RegistryUtils.updateValueInRegistry("HOSTNAME", Dns.GetHostName());
                             sb = agentValuesStatus.Value;
@@ -214,9 +210,9 @@ namespace AgentInstaller.Utils.Installer
 
                                                 // A partial failure here is only logged, and
                                                 // installation continues.
-                                                var addaccounstuccess = ServiceUtils.AddAccounts(authtoken, machineId, password_dict);
+                                                var addAccountsSuccess = ServiceUtils.AddAccounts(authtoken, machineId, password_dict);
 
-                                                if (!addaccounstuccess)
+                                                if (!addAccountsSuccess)
                                                 {
                                                     LogUtil.Log(LogUtil.LOGLEVELINFO, "Some accounts failed to add into the resource.");
                                                 }
@@ -312,8 +308,8 @@ namespace AgentInstaller.Utils.Installer
             if (!File.Exists(ServiceData.ExeName))
             {
 
-                LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName, InstallationData.InstallationPath));
-                return String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName, InstallationData.InstallationPath);
+                LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName));
+                return String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName);
             }
             TakeCommandLineChoices();
             LogUtil.Log(LogUtil.LOGLEVELINFO, "Installation Started.");
@@ -331,7 +327,7 @@ namespace AgentInstaller.Utils.Installer
                 else
                 {
                     string getPolicyURL = (string)response.details["GETPOLICYURL"];
-                    string registerDeviceURL = (string)response.details["REGISTERDEVICEURL"];
+                    // Unlike Install, this request is sent to the security-token URL.
                     string requestSecurityTokenURL = (string)response.details["REQUESTSECURITYTOKENURL"];
 
                     var policyResponse = Server.GetPolicy(installkey, getPolicyURL);
@@ -339,20 +335,16 @@ namespace AgentInstaller.Utils.Installer
                     if (policyResponse.IsSuccess)
                     {
 
-                        // Unlike Install, this request is sent to the security-token URL.
-                        string requestURL = (string)response.details["REQUESTSECURITYTOKENURL"];
-
-
                         sb.AppendLine(policyResponse.Message);
                         JObject details = (JObject)policyResponse.details;
 
-                        var registerDeviceResponse = Server.RequestSecurityToken(installkey, requestURL, details);
+                        var securityTokenResponse = Server.RequestSecurityToken(installkey, requestSecurityTokenURL, details);
 
-                        if (registerDeviceResponse.IsSuccess)
+                        if (securityTokenResponse.IsSuccess)
                         {
-                            sb.AppendLine(registerDeviceResponse.Message);
-                            JObject detail_Object = (JObject)registerDeviceResponse.details;
-                            var agentValuesStatus = RegistryUtils.AddAgentValuesInRegistry(sb, detail_Object);
+                            sb.AppendLine(securityTokenResponse.Message);
+                            JObject agentValues = (JObject)securityTokenResponse.details;
+                            var agentValuesStatus = RegistryUtils.AddAgentValuesInRegistry(sb, agentValues);
                             RegistryUtils.SaveInstallationPathInRegistry();
                             sb = agentValuesStatus.Value;
                             // Logs the whole accumulated result at debug level.
@@ -385,7 +377,7 @@ namespace AgentInstaller.Utils.Installer
                         }
                         else
                         {
-                            sb.AppendLine(registerDeviceResponse.Message);
+                            sb.AppendLine(securityTokenResponse.Message);
                         }
                     }
                     else
@@ -431,7 +423,6 @@ namespace AgentInstaller.Utils.Installer
 
                 LogUtil.Log(LogUtil.LOGLEVELINFO, "Reinstallation Started.");
                 sb.Append("Reinstalling the Agent...\n");
-                string installkey = InstallationData.InstallationKey;
 
                 var authToken = ServerUtils.getAuthtoken(InstallationData.InstallationRequestParameter);
                 if (!String.IsNullOrEmpty(authToken))
@@ -482,7 +473,7 @@ namespace AgentInstaller.Utils.Installer
                                     if (!File.Exists(ServiceData.ExeName))
                                     {
                                         LogUtil.Log(LogUtil.LOGLEVELINFO, String.Format("{0} file is missing in the installation directory [{1}].", ServiceData.ExeName, InstallationData.InstallationPath));
-                                        return String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName, InstallationData.InstallationPath);
+                                        return String.Format("{0} file is missing in the installation directory.", ServiceData.ExeName);
                                     }
                                     sb.Append("Trying to install and start the service\n");
                                     Win32ServiceInstaller.InstallAndStart(ServiceData.ServiceName, ServiceData.DisplayName, binPath, sb);

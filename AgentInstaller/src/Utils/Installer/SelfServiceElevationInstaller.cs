@@ -47,30 +47,20 @@ namespace AgentInstaller.Utils.Installer
         {
             try
             {
-                RegistryKey key1 = Registry.ClassesRoot.CreateSubKey("batfile\\\\shell\\Run as PAM360 Privileged Account\\command");
                 // The empty value name sets the key's default value, which is the command the
                 // shell runs. The shell replaces %1 with the clicked file's path, and the quotes
                 // keep spaces intact.
-                key1.SetValue("", pathToApp + " \"%1\"");
-                RegistryKey key2 = Registry.ClassesRoot.CreateSubKey("cmdfile\\\\shell\\Run as PAM360 Privileged Account\\command");
-                key2.SetValue("", pathToApp + " \"%1\"");
-                RegistryKey key3 = Registry.ClassesRoot.CreateSubKey("exefile\\\\shell\\Run as PAM360 Privileged Account\\command");
-                key3.SetValue("", pathToApp + " \"%1\"");
-                RegistryKey key4 = Registry.ClassesRoot.CreateSubKey("mscfile\\\\shell\\Run as PAM360 Privileged Account\\command");
-                key4.SetValue("", pathToApp + " \"%1\"");
-                RegistryKey key5 = Registry.ClassesRoot.CreateSubKey("Msi.Package\\\\shell\\Run as PAM360 Privileged Account\\command");
-                key5.SetValue("", pathToApp + " \"%1\"");
+                Registry.ClassesRoot.CreateSubKey("batfile\\\\shell\\Run as PAM360 Privileged Account\\command").SetValue("", pathToApp + " \"%1\"");
+                Registry.ClassesRoot.CreateSubKey("cmdfile\\\\shell\\Run as PAM360 Privileged Account\\command").SetValue("", pathToApp + " \"%1\"");
+                Registry.ClassesRoot.CreateSubKey("exefile\\\\shell\\Run as PAM360 Privileged Account\\command").SetValue("", pathToApp + " \"%1\"");
+                Registry.ClassesRoot.CreateSubKey("mscfile\\\\shell\\Run as PAM360 Privileged Account\\command").SetValue("", pathToApp + " \"%1\"");
+                Registry.ClassesRoot.CreateSubKey("Msi.Package\\\\shell\\Run as PAM360 Privileged Account\\command").SetValue("", pathToApp + " \"%1\"");
                 // The verb key's Icon value points at the executable, so the menu shows its icon.
-                RegistryKey key6 = Registry.ClassesRoot.CreateSubKey("batfile\\\\shell\\Run as PAM360 Privileged Account");
-                key6.SetValue("Icon", pathToApp);
-                RegistryKey key7 = Registry.ClassesRoot.CreateSubKey("cmdfile\\\\shell\\Run as PAM360 Privileged Account");
-                key7.SetValue("Icon", pathToApp);
-                RegistryKey key8 = Registry.ClassesRoot.CreateSubKey("exefile\\\\shell\\Run as PAM360 Privileged Account");
-                key8.SetValue("Icon", pathToApp);
-                RegistryKey key9 = Registry.ClassesRoot.CreateSubKey("mscfile\\\\shell\\Run as PAM360 Privileged Account");
-                key9.SetValue("Icon", pathToApp);
-                RegistryKey key10 = Registry.ClassesRoot.CreateSubKey("Msi.Package\\\\shell\\Run as PAM360 Privileged Account");
-                key10.SetValue("Icon", pathToApp);
+                Registry.ClassesRoot.CreateSubKey("batfile\\\\shell\\Run as PAM360 Privileged Account").SetValue("Icon", pathToApp);
+                Registry.ClassesRoot.CreateSubKey("cmdfile\\\\shell\\Run as PAM360 Privileged Account").SetValue("Icon", pathToApp);
+                Registry.ClassesRoot.CreateSubKey("exefile\\\\shell\\Run as PAM360 Privileged Account").SetValue("Icon", pathToApp);
+                Registry.ClassesRoot.CreateSubKey("mscfile\\\\shell\\Run as PAM360 Privileged Account").SetValue("Icon", pathToApp);
+                Registry.ClassesRoot.CreateSubKey("Msi.Package\\\\shell\\Run as PAM360 Privileged Account").SetValue("Icon", pathToApp);
                 return true;
             }
             catch (Exception e)
