@@ -104,36 +104,36 @@ namespace PMPAgentServiceProject
                 }
 
                 KeyValuePair<bool, string> pair = RegistryUtils.GetAuthtokenFromRegistry();
-                agentId = RegistryUtils.GetValueFromRegistry("AGENTID");
-                resourceId = RegistryUtils.GetValueFromRegistry("RESOURCEID");
+                agentId = RegistryUtils.GetValueFromRegistry(AGENTID);
+                resourceId = RegistryUtils.GetValueFromRegistry(RESOURCEID);
                 // Read ZT Toggle
-                string zteValue = RegistryUtils.GetValueFromRegistry("ISZTENABLED");
+                string zteValue = RegistryUtils.GetValueFromRegistry(ISZTENABLED);
                 // bool.Parse accepts "true" or "false" in any case. Any other text throws into the
                 // outer catch, which ends startup.
                 if (zteValue != null)
                     ApplicationData.Features.isZTEnabled = bool.Parse(zteValue);
                 // Read Password Reset Toggle
-                string resetValue = RegistryUtils.GetValueFromRegistry("ISPASSWORDRESETENABLED");
+                string resetValue = RegistryUtils.GetValueFromRegistry(ISPASSWORDRESETENABLED);
                 if (resetValue != null)
                     ApplicationData.Features.isPasswordResetenabled = bool.Parse(resetValue);
-                string ssValue = RegistryUtils.GetValueFromRegistry("ISSSPEENABLED");
+                string ssValue = RegistryUtils.GetValueFromRegistry(ISSSPEENABLED);
                 if (ssValue != null)
                     ApplicationData.Features.isSSPEEnabled = bool.Parse(ssValue);
                 // Read Certificate Toggle
-                string certificateValue = RegistryUtils.GetValueFromRegistry("ISCERTIFICATEMODULEENABLED");
+                string certificateValue = RegistryUtils.GetValueFromRegistry(ISCERTIFICATEMODULEENABLED);
                 if (certificateValue != null)
                     ApplicationData.Features.isCertificateModuleEnabled = bool.Parse(certificateValue);
 
                 // Read Sensor Toggle
-                object valIsSensorEnabled = RegistryUtils.GetObjectFromRegistry("sensorIsEnabled");
+                object valIsSensorEnabled = RegistryUtils.GetObjectFromRegistry(SENSORISENABLED);
                 // The value must be a DWORD, since another type throws on the cast. A missing
                 // value means enabled.
-                ApplicationData.Features.isSensorAgentEnabled = (valIsSensorEnabled == null ? 1 : (int)valIsSensorEnabled) == 1 ? true : false;
+                ApplicationData.Features.isSensorAgentEnabled = (valIsSensorEnabled == null ? 1 : (int)valIsSensorEnabled) == 1;
 
                 // Read Sensor Keylogging Toggle
-                object valIsSensorKeyLoggingEnabled = RegistryUtils.GetObjectFromRegistry("sensorIsKeyLoggingEnabled");
+                object valIsSensorKeyLoggingEnabled = RegistryUtils.GetObjectFromRegistry(SENSORISKEYLOGGINGENABLED);
                 // A missing value means disabled.
-                ApplicationData.Features.isSensorKeyLoggingEnabled = (valIsSensorKeyLoggingEnabled == null ? 0 : (int)valIsSensorKeyLoggingEnabled) == 1 ? true : false;
+                ApplicationData.Features.isSensorKeyLoggingEnabled = (valIsSensorKeyLoggingEnabled == null ? 0 : (int)valIsSensorKeyLoggingEnabled) == 1;
 
                 // Both the token and the agent id are required before anything is sent to the
                 // server.
@@ -216,33 +216,33 @@ namespace PMPAgentServiceProject
                 }
 
                 KeyValuePair<bool, string> pair = RegistryUtils.GetAuthtokenFromRegistry();
-                agentId = RegistryUtils.GetValueFromRegistry("AGENTID");
-                resourceId = RegistryUtils.GetValueFromRegistry("RESOURCEID");
+                agentId = RegistryUtils.GetValueFromRegistry(AGENTID);
+                resourceId = RegistryUtils.GetValueFromRegistry(RESOURCEID);
                 // Read ZT Toggle
-                string zteValue = RegistryUtils.GetValueFromRegistry("ISZTENABLED");
+                string zteValue = RegistryUtils.GetValueFromRegistry(ISZTENABLED);
                 // Text other than "true" or "false" throws into the outer catch, so the timer
                 // below is never started.
                 if (zteValue != null)
                     ApplicationData.Features.isZTEnabled = bool.Parse(zteValue);
                 // Read Password Reset Toggle
-                string resetValue = RegistryUtils.GetValueFromRegistry("ISPASSWORDRESETENABLED");
+                string resetValue = RegistryUtils.GetValueFromRegistry(ISPASSWORDRESETENABLED);
                 if (resetValue != null)
                     ApplicationData.Features.isPasswordResetenabled = bool.Parse(resetValue);
-                string ssValue = RegistryUtils.GetValueFromRegistry("ISSSPEENABLED");
+                string ssValue = RegistryUtils.GetValueFromRegistry(ISSSPEENABLED);
                 if (ssValue != null)
                     ApplicationData.Features.isSSPEEnabled = bool.Parse(ssValue);
                 // Read Certificate Toggle
-                string certificateValue = RegistryUtils.GetValueFromRegistry("ISCERTIFICATEMODULEENABLED");
+                string certificateValue = RegistryUtils.GetValueFromRegistry(ISCERTIFICATEMODULEENABLED);
                 if (certificateValue != null)
                     ApplicationData.Features.isCertificateModuleEnabled = bool.Parse(certificateValue);
 
                 // Read Sensor Toggle
-                object valIsSensorEnabled = RegistryUtils.GetObjectFromRegistry("sensorIsEnabled");
-                ApplicationData.Features.isSensorAgentEnabled = (valIsSensorEnabled == null ? 1 : (int)valIsSensorEnabled) == 1 ? true : false;
+                object valIsSensorEnabled = RegistryUtils.GetObjectFromRegistry(SENSORISENABLED);
+                ApplicationData.Features.isSensorAgentEnabled = (valIsSensorEnabled == null ? 1 : (int)valIsSensorEnabled) == 1;
 
                 // Read Sensor Keylogging Toggle
-                object valIsSensorKeyLoggingEnabled = RegistryUtils.GetObjectFromRegistry("sensorIsKeyLoggingEnabled");
-                ApplicationData.Features.isSensorKeyLoggingEnabled = (valIsSensorKeyLoggingEnabled == null ? 0 : (int)valIsSensorKeyLoggingEnabled) == 1 ? true : false;
+                object valIsSensorKeyLoggingEnabled = RegistryUtils.GetObjectFromRegistry(SENSORISKEYLOGGINGENABLED);
+                ApplicationData.Features.isSensorKeyLoggingEnabled = (valIsSensorKeyLoggingEnabled == null ? 0 : (int)valIsSensorKeyLoggingEnabled) == 1;
 
                 string error;
                 if (!SecurityUtils.VerifyServiceAgentFileSignature(out error))
