@@ -109,13 +109,13 @@ namespace ElevateUserTray
                 // process.
                 LoadConfigFile();
                 this.PositionWindowBottomRight();
-                SetUserDetials();
+                SetUserDetails();
                 this.Show();
                 this.Activate();
             }
         }
 
-        private void SetUserDetials() {
+        private void SetUserDetails() {
             HostNameText.Text = System.Environment.MachineName;
 
             //Update elevation status
