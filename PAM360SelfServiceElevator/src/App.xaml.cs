@@ -24,9 +24,9 @@ namespace PAM360SelfServiceElevator
             {
                 string temppath = Path.GetTempPath();
 
-                if (AgentLibrary.ApplicationData.InstallationData.InstallationPath == null)
+                if (InstallationData.InstallationPath == null)
                 {
-                    AgentLibrary.ApplicationData.InstallationData.InstallationPath = Directory.GetCurrentDirectory();
+                    InstallationData.InstallationPath = Directory.GetCurrentDirectory();
                 }
 
                 string loggingPath = Path.Combine(temppath, "PAM360_Agent");
@@ -34,12 +34,12 @@ namespace PAM360SelfServiceElevator
                 {
                     Directory.CreateDirectory(loggingPath);
                 }
-                AgentLibrary.utils.LogUtil.InitializeLogger(loggingPath, "agent_sspe.txt");
+                LogUtil.InitializeLogger(loggingPath, "agent_sspe.txt");
             }
             catch (Exception)
             {
             }
-            AgentLibrary.utils.LogUtil.Log(AgentLibrary.utils.LogUtil.LOGLEVELINFO, "PAM360SelfServiceElevator.exe started at " + DateTime.Now + ".");
+            LogUtil.Log(LogUtil.LOGLEVELINFO, "PAM360SelfServiceElevator.exe started at " + DateTime.Now + ".");
             
             if (!SecurityUtils.VerifySSPEAgentFileSignature(out errormessage))
             {
@@ -59,9 +59,9 @@ namespace PAM360SelfServiceElevator
 
             if (e.Args.Length == 1)
             {
-                AgentLibrary.utils.LogUtil.Log(AgentLibrary.utils.LogUtil.LOGLEVELINFO, "Elevating App : "+e.Args[0]);
-                MainWindow SelfServiceElevate = new MainWindow(e.Args[0]);
-                SelfServiceElevate.Show();
+                LogUtil.Log(LogUtil.LOGLEVELINFO, "Elevating App : "+e.Args[0]);
+                MainWindow selfServiceElevate = new MainWindow(e.Args[0]);
+                selfServiceElevate.Show();
             }
             else
             {

@@ -137,12 +137,12 @@ namespace PAM360SelfServiceElevator
             catch (WebException we)
             {
                 MessageBox.Show("Cannot elevate and run the application! Failed to connect to the PAM360 server!");
-                AgentLibrary.utils.LogUtil.Log(AgentLibrary.utils.LogUtil.LOGLEVELINFO, (we).ToString());
+                LogUtil.Log(LogUtil.LOGLEVELINFO, we.ToString());
                 Environment.Exit(0);
             }
-            catch (Exception dbe)
+            catch (Exception ex)
             {
-                MessageBox.Show(dbe.Message);
+                MessageBox.Show(ex.Message);
                 Environment.Exit(0);
             }
         }
@@ -250,9 +250,8 @@ namespace PAM360SelfServiceElevator
                 }
                 if (Password != null)
                 {
-                    string clearPassword = Password;
                     SecureString ssPwd = new SecureString();
-                    foreach (Char x in clearPassword)
+                    foreach (Char x in Password)
                     {
                         ssPwd.AppendChar(x);
                     }
@@ -268,8 +267,7 @@ namespace PAM360SelfServiceElevator
             }
             catch (System.ComponentModel.Win32Exception e1)
             {
-                string errorMessage = e1.Message;
-                if (errorMessage == "The stub received bad data")
+                if (e1.Message == "The stub received bad data")
                 {
                     elevateResult["reason"] = "Invalid credentials are configured in PAM360 Server.";
                     elevateResult["value"] = 1;
@@ -325,9 +323,8 @@ namespace PAM360SelfServiceElevator
                 }
                 if (Password != null)
                 {
-                    string clearPassword = Password;
                     SecureString ssPwd = new SecureString();
-                    foreach (Char x in clearPassword)
+                    foreach (Char x in Password)
                     {
                         ssPwd.AppendChar(x);
                     }
@@ -343,8 +340,7 @@ namespace PAM360SelfServiceElevator
             }
             catch (System.ComponentModel.Win32Exception e1)
             {
-                string errorMessage = e1.Message;
-                if (errorMessage == "The stub received bad data")
+                if (e1.Message == "The stub received bad data")
                 {
                     elevateResult["reason"] = "Invalid credentials are configured in PAM360 Server.";
                     elevateResult["value"] = 1;
@@ -401,9 +397,8 @@ namespace PAM360SelfServiceElevator
                 }
                 if (Password != null)
                 {
-                    string clearPassword = Password;
                     SecureString ssPwd = new SecureString();
-                    foreach (Char x in clearPassword)
+                    foreach (Char x in Password)
                     {
                         ssPwd.AppendChar(x);
                     }
@@ -428,8 +423,7 @@ namespace PAM360SelfServiceElevator
             }
             catch (System.ComponentModel.Win32Exception e1)
             {
-                string errorMessage = e1.Message;
-                if (errorMessage == "The stub received bad data")
+                if (e1.Message == "The stub received bad data")
                 {
                     elevateResult["reason"] = "Invalid credentials are configured in PAM360 Server.";
                     elevateResult["value"] = 1;
