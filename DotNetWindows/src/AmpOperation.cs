@@ -1,5 +1,4 @@
 using System;
-using System.Net;
 using System.Management;
 using System.Text;
 namespace DotNetWindows
@@ -11,7 +10,6 @@ namespace DotNetWindows
 		{
             try
             {
-                String hostName = Dns.GetHostName();
                 StringBuilder jsonTData=new StringBuilder("[");
                 password = password.Replace("PMP_DQ_CHAR", "\"");
                 ManagementScope managementScope = pam.WMIConnect(computerName, userName, password, String.Format("\\\\{0}\\root\\CIMV2\\TerminalServices", computerName));
@@ -22,7 +20,7 @@ namespace DotNetWindows
                 ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_TSPublishedApplication");
                 ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(managementScope, query);
                 ManagementObjectCollection managementObjectCollection = managementObjectSearcher.Get();
-                int limit=0;
+                int appCount=0;
                 foreach (ManagementObject managementObject in managementObjectCollection)
                 {
                     string Name;
@@ -56,7 +54,7 @@ namespace DotNetWindows
                     }
 
                     String jsonData = "{REMOTE_APP_NAME:" + Name + ",PARAMETERS:" + RequiredCommandLine + ",ALIAS_NAME:" + Alias + "}";
-                    if (limit > 0)
+                    if (appCount > 0)
                     {
                         jsonTData.Append("," + jsonData);
                     }
@@ -64,7 +62,7 @@ namespace DotNetWindows
                     {
                         jsonTData.Append(jsonData);
                     }
-                    limit++;
+                    appCount++;
                 }
                 managementObjectCollection.Dispose();
                 managementObjectSearcher.Dispose();
@@ -76,9 +74,6 @@ namespace DotNetWindows
 				WindowsOperations.WriteLog("dotnetdll","[" + DateTime.Now + "] [Exception :] " + ex.Message + " /"
 					 + "[Trace :] " + ex.StackTrace);
                 return null;
-            }
-            finally
-            {
             }
 
 		}

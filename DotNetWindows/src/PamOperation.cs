@@ -55,7 +55,6 @@ namespace DotNetWindows
 	    {
             try
             {
-                String hostName = Dns.GetHostName();
                 String user_details="";
                 password=password.Replace("PMP_DQ_CHAR","\"");
 				ManagementScope ms =WMIConnect(ComputerName, loginUser, password);
@@ -80,16 +79,12 @@ namespace DotNetWindows
 					 + "[Trace :] " + e.StackTrace);
                 return "Exception "+e.Message+" Trace "+e.StackTrace;
             }
-            finally
-            {
-            }
 	    }
 		
 
 		public Dictionary<string, List<int>> userToLocalGroup(string ComputerName, string loginUser, string password, string userName, string groupNames, bool isAdd, string fGroupNames)
 		{
-            Dictionary<string, List<int>> resultSet = new Dictionary<string, List<int>>();
-            resultSet = userToLocalGroup(ComputerName, loginUser, password, userName, groupNames, isAdd, fGroupNames, false);
+            Dictionary<string, List<int>> resultSet = userToLocalGroup(ComputerName, loginUser, password, userName, groupNames, isAdd, fGroupNames, false);
             foreach (KeyValuePair<string, List<int>> kvp in resultSet)
             {
                 WindowsOperations.WriteLog("dotnetdll",String.Format("groupName--------{0} done--------{1} already_available-------{2}", kvp.Key, kvp.Value[0], kvp.Value[1]));
@@ -117,7 +112,6 @@ namespace DotNetWindows
             try
             {
                 
-                String hostName = Dns.GetHostName();
                 WindowsOperations.WriteLog("dotnetdll","[" + DateTime.Now + "] userToLocalGroup - [ComputerName :] " + computerName + " /" + "[UserName :] " + loginUser + " /" + "[Password :] **** /" +
 					"[account] " + userName + " /" + "[groupName] " + groupNames + " /" + "[isAddtoGroup] " + isAdd+" /" + "[aGroupName] " + fGroupNames);
 				
@@ -175,7 +169,7 @@ namespace DotNetWindows
 					}
 					else{
 						int [] result = {0,already_available};
-						int sucess_flag=0;
+						int failure_flag=0;
 						try
 						{
 							if(!isWinDomain){
@@ -185,7 +179,7 @@ namespace DotNetWindows
 									(string.Compare(localMachine.SchemaClassName, "group", true, CultureInfo.CurrentUICulture) != 0))
 								{
 									result[0] = 0;
-									sucess_flag=1;
+									failure_flag=1;
 							}
 							else
 							{
@@ -210,7 +204,7 @@ namespace DotNetWindows
 							DirectoryEntry searchRoot = getBaseSearchRoot(computerName,loginUser,password,isSSL);
 							if(searchRoot==null){
 								result[0] = 0;
-								sucess_flag=1;
+								failure_flag=1;
 							}else{
 							String groupNameDN = getUserGroupsSpecificInDomain(computerName,loginUser,password,groupName,isSSL,searchRoot);
 							String userNameDN = getUserSpecificInDomain(computerName, loginUser, password, userName,isSSL,searchRoot);
@@ -219,7 +213,7 @@ namespace DotNetWindows
 								result[0] = 1;
 							}else{
 								result[0] = 0;
-								sucess_flag=1;
+								failure_flag=1;
 							}
 							}
 							
@@ -228,7 +222,7 @@ namespace DotNetWindows
             	}
 					catch (Exception ex)
 					{  
-						sucess_flag=1;
+						failure_flag=1;
 						result[0] = 0;
 						WindowsOperations.WriteLog("dotnetdll","[" + DateTime.Now + "] [Exceptionin :] " + ex.Message + " /"+ "[Trace :] " + ex.StackTrace);
 					}
@@ -237,7 +231,7 @@ namespace DotNetWindows
 						if (localMachine != null) localMachine.Dispose();
 					}
 					resultSet.Add(groupName, result.ToList());
-					if(sucess_flag == 1 & isAdd)
+					if(failure_flag == 1 & isAdd)
 					{
 						revertUserFromGroup(computerName, loginUser, password, userName, resultSet, isWinDomain, isSSL);
 						break;
@@ -263,7 +257,6 @@ namespace DotNetWindows
         {
             try
             {
-                String hostName = Dns.GetHostName();
                 password=password.Replace("PMP_DQ_CHAR","\"");
                 WindowsOperations.WriteLog("dotnetdll","[" + DateTime.Now + "] getAllLocalGroups - [ComputerName :] " + ComputerName + " /" + "[UserName :] " + Username + " /" + "[Password :] ****");
 
@@ -294,9 +287,6 @@ namespace DotNetWindows
 					 + "[Trace :] " + ex.StackTrace);
                 return new String[0];
             }
-            finally
-            {
-            }
         }
 
        public Dictionary<string,List<string>> getAllLocalGroupsWithUsers(string ComputerName, string Username, string password)
@@ -304,7 +294,6 @@ namespace DotNetWindows
 		 Dictionary<string,List<string>> userGroups =new Dictionary<string,List<string>>();
             try
             {
-                String hostName = Dns.GetHostName();
                 password=password.Replace("PMP_DQ_CHAR","\"");
                 WindowsOperations.WriteLog("dotnetdll","[" + DateTime.Now + "] getAllLocalGroups - [ComputerName :] " + ComputerName + " /" + "[UserName :] " + Username + " /" + "[Password :] ****");
 
@@ -318,12 +307,10 @@ namespace DotNetWindows
                 ManagementObjectSearcher allmo = new ManagementObjectSearcher(Scope, completeQuery);
                 ManagementObjectCollection allmoc = allmo.Get();
 
-                String[] groupsArray = new String[allmoc.Count];
-
                 foreach (ManagementObject membermo in allmoc)
                 {
                     
-					String groupName = (((ManagementObject)membermo)["Name"]).ToString();
+					String groupName = membermo["Name"].ToString();
 					
 					ObjectQuery completeQuery1 = new ObjectQuery("SELECT * FROM Win32_GroupUser where GroupComponent=\"Win32_Group.Domain='"+EscapeWqlPathKeyValue(ComputerName)+"',Name='"+EscapeWqlPathKeyValue(groupName)+"'\"");
                 	ManagementObjectSearcher allmo1 = new ManagementObjectSearcher(Scope, completeQuery1);
@@ -470,7 +457,6 @@ namespace DotNetWindows
         {
             try
 			{ 
-				String hostName = Dns.GetHostName();
 				String sid="";
 				
 				if(UserSpecific.Contains("\\"))
@@ -500,9 +486,6 @@ namespace DotNetWindows
 				WindowsOperations.WriteLog("dotnetdll","[" + DateTime.Now + "] [Exception :] " + ex.Message + " /"
 					 + "[Trace :] " + ex.StackTrace);
                 return "";
-            }
-            finally
-            {
             }
 
         }
