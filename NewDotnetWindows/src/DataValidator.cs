@@ -15,8 +15,7 @@ namespace NewDotnetWindows
         {
             try
             {
-                JToken mainObj = JToken.Parse(jsonResult);
-                return mainObj;
+                return JToken.Parse(jsonResult);
             }
             catch (Exception e)
             {

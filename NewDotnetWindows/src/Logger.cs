@@ -15,8 +15,7 @@ namespace NewDotnetWindows
         {
             try
             {
-                var currentFolder = AppDomain.CurrentDomain.BaseDirectory;
-                var parentDir = currentFolder.ToString();
+                var parentDir = AppDomain.CurrentDomain.BaseDirectory;
                 string logDir = Path.GetFullPath(Path.Combine(parentDir, @"..\..\logs"));
                 string logFile = String.Format("{0}\\{1}", logDir, strFileName + 0 + ".txt");
                 FileInfo logfileSize = new FileInfo(logFile);

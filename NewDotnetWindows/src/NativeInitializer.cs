@@ -37,7 +37,7 @@ namespace NewDotnetWindows
                 }
                 // The order here is the order of method arguments; a key absent or empty in the
                 // request is skipped, so later values shift left into earlier parameter slots.
-                string[] arr = {
+                string[] parameterNames = {
                     Parameters.dnsName,
                     Parameters.userName,
                     Parameters.password,
@@ -50,7 +50,7 @@ namespace NewDotnetWindows
                     Parameters.domainName
                 };
                 List < object > param = new List<object>();
-                foreach (var item in arr)
+                foreach (var item in parameterNames)
                 {
                     // A missing "data" object yields empty values for every key, so the parameter
                     // list stays empty.
@@ -94,8 +94,7 @@ namespace NewDotnetWindows
             {
                 return "";
             }
-            var str = jtoken[key].ToString();              
-            return str;
+            return jtoken[key].ToString();
         }
     }
 }

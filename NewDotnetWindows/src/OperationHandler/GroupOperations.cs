@@ -132,7 +132,6 @@ namespace NewDotnetWindows.OperationHandler
         public static object listDomainGroupsInWindowsLocalGroup(string dnsName, string userName, string password, string resourceName, string domainName)
         { 
             var groupNames = new List<String>();
-            object dynamicObj = new JObject();
             try {
                 DirectoryEntry groupEntry = null;
 
@@ -183,8 +182,7 @@ namespace NewDotnetWindows.OperationHandler
                 Logger.log(Logger.ADNativeLog, String.Format("Exception in listDomainGroupsInWindowsLocalGroup - {0}.\n Exception: {1}", e.Message,e));
             }
             // Runs even after an exception, so whatever names were collected still get resolved.
-            dynamicObj = getGUIDofDomainGroup(dnsName,userName,password, groupNames);
-            return dynamicObj;
+            return getGUIDofDomainGroup(dnsName,userName,password, groupNames);
         }
 
         /// <summary>
