@@ -64,7 +64,7 @@ namespace PmpSdk
             Boolean isHostNameSet = SetHostName(hostName);
             if (isAuthSet && isPortSet && isHostNameSet)
             {
-                this.rest = new RestCallController(hostName, (Int32)port, authToken);
+                this.rest = new RestCallController(hostName, port, authToken);
             }
             else
             {
@@ -102,18 +102,15 @@ namespace PmpSdk
         /// <param name="authToken">AuthToken as a string</param>
         private Boolean SetAuthToken(string authToken)
         {
-            Boolean isAuthTokenSet = false;
             if (String.IsNullOrWhiteSpace(authToken))
             {
-                isAuthTokenSet = false;
-                return isAuthTokenSet;
+                return false;
             }
-            isAuthTokenSet = true;
             this.AuthToken = authToken;
             // Dictionary.Add throws on a duplicate key. This is safe here only because it runs
             // once per instance and close removes the key.
             this.headers.Add("AUTHTOKEN", this.AuthToken);
-            return isAuthTokenSet;
+            return true;
         }
 
         /// <summary>
@@ -122,16 +119,13 @@ namespace PmpSdk
         /// <param name="port">PMP server's port as a Int32</param>
         private Boolean SetPort(Int32 port)
         {
-            Boolean isPortSet = false;
             // Only negative ports are rejected. A port of 0 or above 65535 is accepted here.
             if (port < 0)
             {
-                isPortSet = false;
-                return isPortSet;
+                return false;
             }
-            isPortSet = true;
             this.Port = port;
-            return isPortSet;
+            return true;
         }
         /// <summary>
         /// Sets the HostName
@@ -139,15 +133,12 @@ namespace PmpSdk
         /// <param name="hostName">PMP server's host name/IPAddress as a string</param>
         private Boolean SetHostName(string hostName)
         {
-            Boolean isHostNameSet = false;
             if (String.IsNullOrWhiteSpace(hostName))
             {
-                isHostNameSet = false;
-                return isHostNameSet;
+                return false;
             }
-            isHostNameSet = true;
             this.HostName = hostName;
-            return isHostNameSet;
+            return true;
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace PmpSdk
     internal sealed class ResponseHandler
     {
         /// <summary>
-        /// read the response Jobhadndle  
+        /// Reads the parsed reply into a PMPResponse.
         /// </summary>
         internal static PMPResponse BuildResponseFromJobject(JObject responseObject, bool isPMP)
         {
@@ -35,7 +35,6 @@ namespace PmpSdk
                     var message = "";
                     var responseStatus = "";
                     JObject result = new JObject();
-                    JToken details;
                     if (jsonObject.ContainsKey("operation"))
                     {
                         // This cast throws if "operation" holds something other than a JSON
@@ -56,26 +55,17 @@ namespace PmpSdk
                     }
                     if (jsonObject.ContainsKey("Details"))
                     {
-                        details = jsonObject.GetValue("Details");
-                        pmpResponse.details = details;
+                        pmpResponse.details = jsonObject.GetValue("Details");
                     }
                     if (jsonObject.ContainsKey("totalRows"))
                     {
                         // This cast throws if totalRows is not a number. Count keeps -1 when the
                         // key is absent.
-                        long count = (long)jsonObject.GetValue("totalRows");
-                        pmpResponse.Count = count;
+                        pmpResponse.Count = (long)jsonObject.GetValue("totalRows");
                     }
                     // Only a "status" of "Success" counts as success, in any letter case. A
                     // missing status leaves responseStatus empty, and that reads as failure.
-                    if (String.Equals("Success", responseStatus, StringComparison.OrdinalIgnoreCase))
-                    {
-                        pmpResponse.IsSuccess = true;
-                    }
-                    else
-                    {
-                        pmpResponse.IsSuccess = false;
-                    }
+                    pmpResponse.IsSuccess = String.Equals("Success", responseStatus, StringComparison.OrdinalIgnoreCase);
                     pmpResponse.Message = message;
                 }
             }

@@ -31,12 +31,12 @@ namespace PmpSdk
         /// Decides whether callRequest installs the TLS settings before it sends. It is cleared
         /// after every response, so each later call sets them up again.
         /// </summary>
-        private bool _trusteCertTriggered = false;
+        private bool _trustCertTriggered = false;
 
-        internal bool TrusteCertTriggered
+        internal bool TrustCertTriggered
         {
-            get { return _trusteCertTriggered; }
-            set { _trusteCertTriggered = value; }
+            get { return _trustCertTriggered; }
+            set { _trustCertTriggered = value; }
         }
         #endregion
 
@@ -55,7 +55,7 @@ namespace PmpSdk
         internal RestCallController(String hostName, Int32 port, String authToken)
         {
             this.baseURL = String.Format("https://{0}:{1}", hostName, port);
-            this.TrusteCertTriggered = false;
+            this.TrustCertTriggered = false;
             this.authToken = authToken;
         }
         #endregion
@@ -121,9 +121,7 @@ namespace PmpSdk
                     urlConn.Headers["ClientType"] = "19";
                     foreach (KeyValuePair<String, String> param in headerParam)
                     {
-                        String nameKey = param.Key;
-                        String valueKey = param.Value;
-                        urlConn.Headers[nameKey] = valueKey;
+                        urlConn.Headers[param.Key] = param.Value;
                     }
                 }
                 else
@@ -131,7 +129,7 @@ namespace PmpSdk
                     urlConn.Headers["ClientType"] = "19";
                 }
 
-                if (!TrusteCertTriggered)
+                if (!TrustCertTriggered)
                 {
                     // This changes ServicePointManager, which is process-wide. It therefore
                     // affects every HttpWebRequest in the application, not only this one.
@@ -165,7 +163,7 @@ namespace PmpSdk
                 }
 
                 responseStr = getResponseForRequest(urlConn);
-                TrusteCertTriggered = false;
+                TrustCertTriggered = false;
 
 
                 //Response Handlers
@@ -182,8 +180,8 @@ namespace PmpSdk
             }
             catch (WebException ex)
             {
-                // The server's status code and error body are read into data, which both branches
-                // below throw as the message.
+                // The server's status code and error body are read into data, which is thrown as
+                // the message.
                 if (ex.Response != null)
                 {
                     string errorData = "";
@@ -201,14 +199,7 @@ namespace PmpSdk
                         data.AppendLine(String.Format("SDKResponse   :   {0}", errorData));
                     }
 
-                    if (ex.Message.Contains("400"))
-                    {
-                        throw new SDKConnectionException(data.ToString().Trim());
-                    }
-                    else
-                    {
-                        throw new SDKConnectionException(data.ToString().Trim());
-                    }
+                    throw new SDKConnectionException(data.ToString().Trim());
                 }
                 else
                 {
@@ -233,7 +224,7 @@ namespace PmpSdk
         /// <returns>JObject</returns>
         public Newtonsoft.Json.Linq.JObject getResponseForRequest(HttpWebRequest request)
         {
-            string errorData = "";
+            string responseData = "";
             using (WebResponse response = request.GetResponse())
             {
                 HttpWebResponse resp = (HttpWebResponse)response;
@@ -244,18 +235,12 @@ namespace PmpSdk
                     using (Stream responseStream = response.GetResponseStream() ?? Stream.Null)
                     using (StreamReader reader = new StreamReader(responseStream))
                     {
-                        errorData = reader.ReadToEnd();
+                        responseData = reader.ReadToEnd();
                     }
-                    string responseStr = errorData;
                     // An empty body is treated as a dead server rather than as an empty result.
-                    if (responseStr != null && !("".Equals(responseStr)))
+                    if (responseData != null && !("".Equals(responseData)))
                     {
-
-                        JObject jsonObject = SDKUtils.GetJobjectFromJson(errorData);
-
-
-                        return jsonObject;
-
+                        return SDKUtils.GetJobjectFromJson(responseData);
                     }
                     else
                     {
@@ -264,8 +249,8 @@ namespace PmpSdk
                 }
                 else
                 {
-                    errorData = String.Format("\n StatusCode   :   {0}", resp.StatusCode);
-                    throw new SDKConnectionException(errorData);
+                    responseData = String.Format("\n StatusCode   :   {0}", resp.StatusCode);
+                    throw new SDKConnectionException(responseData);
                 }
             }
         }
@@ -297,7 +282,7 @@ namespace PmpSdk
 
                 // The flag is set before the callback is assigned, so it is already true even if
                 // the assignment fails and the catch runs.
-                this.TrusteCertTriggered = true;
+                this.TrustCertTriggered = true;
                 if (isTrustedCert)
                 {
                     ServicePointManager.ServerCertificateValidationCallback = new System.Net.Security.RemoteCertificateValidationCallback(this.ValidateServerCertificate);
@@ -316,16 +301,13 @@ namespace PmpSdk
         }
 
         /// <summary>
-        /// SSKL certificate validation
+        /// SSL certificate validation
         /// </summary>
         private bool ValidateServerCertificate(object sender, X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
             // Accepts a certificate only when there are no policy errors of any kind. A name
             // mismatch or an untrusted chain rejects it.
-            if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.None)
-                return true;
-            else
-                return false;
+            return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
         }
 
     }

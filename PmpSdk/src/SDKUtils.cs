@@ -29,9 +29,7 @@ namespace PmpSdk
         {
             try
             {
-                string inputString = json;
-                JObject responseObject = JObject.Parse(inputString);
-                return responseObject;
+                return JObject.Parse(json);
             }
             catch (Exception)
             {
@@ -175,7 +173,6 @@ namespace PmpSdk
                     String message = "";
                     String responseStatus = "";
                     JObject result = new JObject();
-                    JToken details;
                     if (jsonObject.ContainsKey("operation"))
                     {
                         jsonObject = (JObject)jsonObject.GetValue("operation");
@@ -194,13 +191,11 @@ namespace PmpSdk
                     }
                     if (jsonObject.ContainsKey("Details"))
                     {
-                        details = jsonObject.GetValue("Details");
-                        pmpResponse.details = details;
+                        pmpResponse.details = jsonObject.GetValue("Details");
                     }
                     if (jsonObject.ContainsKey("totalRows"))
                     {
-                        Int64 count = (Int64)jsonObject.GetValue("totalRows");
-                        pmpResponse.Count = count;
+                        pmpResponse.Count = (Int64)jsonObject.GetValue("totalRows");
                     }
                     // This differs from BuildResponseFromJobject in two ways. The match here is
                     // case-sensitive. An empty status leaves IsSuccess at its default of false
